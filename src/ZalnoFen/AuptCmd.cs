@@ -184,7 +184,6 @@ namespace ZalnoFen
             var rooms = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Rooms)
                 .WhereElementIsNotElementType()
-                .OfClass(typeof(Room))
                 .Cast<Room>()
                 .ToList();
 

@@ -78,7 +78,7 @@ namespace ZalnoFen
                             continue;
                         }
 
-                        XYZ delta = bbox.Max - bbox.Min;
+                        XYZ delta = (bbox.Max - bbox.Min) / v3D.Scale; // кадр в модели, формат на бумаге
                         double widthMm = UnitUtils.ConvertFromInternalUnits(delta.X, UnitTypeId.Millimeters);
                         double heightMm = UnitUtils.ConvertFromInternalUnits(delta.Y, UnitTypeId.Millimeters);
 

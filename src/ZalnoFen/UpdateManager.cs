@@ -14,15 +14,13 @@ namespace ZalnoFen
 {
     internal static class UpdateManager
     {
-        // RAW ссылки
-        private const string URL_VERSION_BASE =
-            "https://dist.example/latest/version.json";
-        private const string URL_BLACKLIST_BASE =
-            "https://dist.example/latest/blacklist.json";
-        private const string URL_MOD =
-            "https://dist.example/latest/ZalnoFen.dll";
-        private const string URL_CORE =
-            "https://dist.example/latest/VK_Core.dll";
+        // RAW ссылки (базовый адрес можно заменить переменной среды ZALNOFEN_UPDATE_URL)
+        private static readonly string URL_BASE =
+            Environment.GetEnvironmentVariable("ZALNOFEN_UPDATE_URL") ?? "https://dist.example/latest/";
+        private static readonly string URL_VERSION_BASE = URL_BASE + "version.json";
+        private static readonly string URL_BLACKLIST_BASE = URL_BASE + "blacklist.json";
+        private static readonly string URL_MOD = URL_BASE + "ZalnoFen.dll";
+        private static readonly string URL_CORE = URL_BASE + "VK_Core.dll";
 
         private static string UrlNoCache(string baseUrl)
             => baseUrl + (baseUrl.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks.ToString();

@@ -126,11 +126,16 @@ namespace ZalnoFen
 
                         // На первом листе выключаем «Девятиграфка» экземплярным параметром штампа
                         var tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
-                        SetInstanceYesNo(tbInst, FIRST_TB_PARAM_OFF_NAME, false);
+                        using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
+                        {
+                            tx.Start();
+                            SetInstanceYesNo(tbInst, FIRST_TB_PARAM_OFF_NAME, false);
 
-                        // На первом листе выставляем маркеры «Да»
-                        SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                        SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                            // На первом листе выставляем маркеры «Да»
+                            SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
+                            SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                            tx.Commit();
+                        }
 
                         // геометрия/поля
                         var (sheetW, sheetH) = GetPaperSize(doc, sheet);
@@ -165,9 +170,14 @@ namespace ZalnoFen
                                     tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
 
                                     // Задаёт значения по УМОЛЧАНИЮ для новых листов
-                                    SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
-                                    SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                                    SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                                    using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
+                                    {
+                                        tx.Start();
+                                        SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
+                                        SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
+                                        SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                                        tx.Commit();
+                                    }
 
                                     var sz2 = GetPaperSize(doc, sheet);
                                     sheetW = sz2.Item1; sheetH = sz2.Item2;
@@ -194,9 +204,14 @@ namespace ZalnoFen
                                 {
                                     sheet = CreateSheet(doc, tbNext.Id, NextNum(usedNumbers), SHEET_NAME);
                                     tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
-                                    SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
-                                    SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                                    SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                                    using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
+                                    {
+                                        tx.Start();
+                                        SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
+                                        SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
+                                        SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                                        tx.Commit();
+                                    }
 
                                     var sz2 = GetPaperSize(doc, sheet);
                                     sheetW = sz2.Item1; sheetH = sz2.Item2;

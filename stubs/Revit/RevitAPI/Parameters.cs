@@ -1,0 +1,127 @@
+// Stand-in for Autodesk Revit's API (RevitAPI.dll): parameters and their definitions. See stubs/Revit/README.md.
+// A parameter lives in its element's dictionary (by name or by BuiltInParameter); a few are computed from the element.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>Значение параметра, как оно хранится в элементе.</summary>
+    internal sealed class ParamData
+    {
+        public string Name;
+        public BuiltInParameter Bip = BuiltInParameter.INVALID;
+        public StorageType Type;
+        public object Value;              // double, int, string, ElementId или null (нет значения)
+        public bool ReadOnly;
+        public Guid Guid = Guid.Empty;    // общий параметр
+        public ForgeTypeId Spec;
+
+        public string Key => KeyOf(Name, Bip);
+        public static string KeyOf(string name, BuiltInParameter bip) => bip != BuiltInParameter.INVALID ? "bip:" + bip : "name:" + name;
+        public ParamData Copy() => (ParamData)MemberwiseClone();
+
+        public static ParamData Bi(BuiltInParameter bip, StorageType type, object value, bool readOnly = false) =>
+            new ParamData { Name = bip.ToString(), Bip = bip, Type = type, Value = value, ReadOnly = readOnly };
+
+        public static StorageType StorageOf(ForgeTypeId spec)
+        {
+            if (spec == null) return StorageType.String;
+            if (spec == SpecTypeId.String.Text) return StorageType.String;
+            if (spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo) return StorageType.Integer;
+            return StorageType.Double;
+        }
+    }
+
+    public abstract partial class Definition
+    {
+        public abstract string Name { get; }
+        public abstract ForgeTypeId GetDataType();
+        public virtual ForgeTypeId GetGroupTypeId() => GroupTypeId.Data;
+    }
+
+    public partial class InternalDefinition : Definition
+    {
+        private readonly string _name;
+        private readonly ForgeTypeId _spec;
+        internal InternalDefinition(string name, BuiltInParameter bip, ForgeTypeId spec) { _name = name; BuiltInParameter = bip; _spec = spec; }
+        public override string Name => _name;
+        public BuiltInParameter BuiltInParameter { get; }
+        public override ForgeTypeId GetDataType() => _spec ?? new ForgeTypeId();
+    }
+
+    public partial class Parameter
+    {
+        private readonly Element _elem;
+        private readonly string _key;          // хранимый параметр: ключ в словаре элемента
+        private readonly ParamData _meta;      // описание (и значение вычисляемого)
+        private readonly Func<object> _get;    // вычисляемый параметр
+        private readonly Func<object, bool> _set;
+
+        internal Parameter(Element elem, ParamData stored)
+        {
+            _elem = elem; _key = stored.Key; _meta = stored;
+        }
+
+        internal Parameter(Element elem, ParamData meta, Func<object> get, Func<object, bool> set)
+        {
+            _elem = elem; _meta = meta; _get = get; _set = set;
+        }
+
+        private ParamData Data => _key != null && _elem.ParamsDict.TryGetValue(_key, out var d) ? d : _meta;
+        private object Raw => _get != null ? _get() : Data.Value;
+
+        public Element Element => _elem;
+        public Definition Definition => new InternalDefinition(_meta.Name, _meta.Bip, _meta.Spec);
+        public StorageType StorageType => _meta.Type;
+        public bool IsReadOnly => _get != null ? _set == null : Data.ReadOnly;
+        public bool HasValue => Raw != null;
+
+        public double AsDouble() => Raw is double d ? d : Raw is int i ? i : 0.0;
+        public int AsInteger() => Raw is int i ? i : 0;
+        public string AsString() => StorageType == StorageType.String ? Raw as string : null;
+        public ElementId AsElementId() => Raw as ElementId ?? ElementId.InvalidElementId;
+
+        public string AsValueString()
+        {
+            var v = Raw;
+            switch (v)
+            {
+                case null: return null;
+                case double d when IsLength(): return Math.Round(d * 304.8).ToString(CultureInfo.InvariantCulture);
+                case double d when _meta.Spec == SpecTypeId.Volume: return (d * 0.028316846592).ToString("0.00", CultureInfo.InvariantCulture);
+                case double d: return d.ToString("0.###", CultureInfo.InvariantCulture);
+                case int i when _meta.Spec == SpecTypeId.Boolean.YesNo: return i != 0 ? "Да" : "Нет";
+                case int i: return i.ToString(CultureInfo.InvariantCulture);
+                case ElementId id: return _elem.Document.GetElement(id)?.Name ?? "";
+                default: return v.ToString();
+            }
+        }
+
+        private static readonly HashSet<BuiltInParameter> LengthBips = new HashSet<BuiltInParameter>
+        {
+            BuiltInParameter.LEVEL_ELEV, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER,
+            BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM, BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE,
+            BuiltInParameter.SHEET_WIDTH, BuiltInParameter.SHEET_HEIGHT, BuiltInParameter.CURVE_ELEM_LENGTH,
+            BuiltInParameter.INSTANCE_ELEVATION_PARAM, BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, BuiltInParameter.ROOM_UPPER_OFFSET,
+        };
+
+        private bool IsLength() => _meta.Spec == SpecTypeId.Length || _meta.Spec == SpecTypeId.PipeSize || LengthBips.Contains(_meta.Bip);
+
+        public bool Set(double value) => SetRaw(StorageType.Double, value);
+        public bool Set(int value) => SetRaw(StorageType.Integer, value);
+        public bool Set(string value) => SetRaw(StorageType.String, value);
+        public bool Set(ElementId value) => SetRaw(StorageType.ElementId, value);
+
+        private bool SetRaw(StorageType type, object value)
+        {
+            if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
+            if (type != StorageType) return false;
+            _elem.Document.EnsureModifiable();
+            if (_get != null) return _set(value);
+            Data.Value = value;
+            return true;
+        }
+    }
+}
