@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -10,8 +9,7 @@ namespace ZalnoFen.Tests
     // через отвод 3 к трубе 4; труба 5 ни к чему не подключена.
     public class AlignTests
     {
-        private static string Model([CallerFilePath] string src = "") =>
-            File.ReadAllText(Path.Combine(Path.GetDirectoryName(src), "Models", "align.xml"));
+        private static string Model() => Harness.Model("align.xml").ToString();
 
         private static XElement El(XDocument d, string id) =>
             d.Root.Elements("Element").Single(e => (string)e.Attribute("id") == id);

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -14,8 +13,7 @@ namespace ZalnoFen.Tests
     {
         private const string Cmd = "ZalnoFen.AuptCmd";
 
-        private static XDocument Model([CallerFilePath] string src = "") =>
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", "aupt.xml"));
+        private static XDocument Model() => Harness.Model("aupt.xml");
 
         private static XElement[] Sprinklers(XDocument d) =>
             d.Root.Elements("Element").Where(e => (string)e.Attribute("category") == "OST_Sprinklers" && (string)e.Attribute("class") == "FamilyInstance").ToArray();

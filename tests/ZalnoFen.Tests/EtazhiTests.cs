@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -14,8 +13,7 @@ namespace ZalnoFen.Tests
     {
         private const string Cmd = "ZalnoFen.EtazhiCmd", AllFour = "#5=1\n#7=1\nclick #9\n";
 
-        private static XDocument Model([CallerFilePath] string src = "") =>
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", "etazhi.xml"));
+        private static XDocument Model() => Harness.Model("etazhi.xml");
 
         private static XElement[] Tags(XDocument d) =>
             d.Root.Elements("Element").Where(e => (string)e.Attribute("class") == "IndependentTag").ToArray();

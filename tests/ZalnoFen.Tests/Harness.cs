@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -12,6 +13,10 @@ namespace ZalnoFen.Tests
     /// <summary>Запуск примера-хоста в процессе теста, как его запускает пользователь.</summary>
     public static class Harness
     {
+        /// <summary>Модель из tests/ZalnoFen.Tests/Models.</summary>
+        public static XDocument Model(string file, [CallerFilePath] string src = "") =>
+            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", file));
+
         /// <summary>
         /// Пишет модель во временный файл, запускает ZalnoFenHost с ответами input на Console.In,
         /// возвращает напечатанное и сохранённую модель (null, если она не сохранилась).

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -9,8 +8,7 @@ namespace ZalnoFen.Tests
     // Задача 5: изоляция труб. Модель: В1 — 11, ввод 110 мм 12, 13 с изоляцией 30; T3 (латиница) — 14; Т4 — 15.
     public class PipeInsulateTests
     {
-        private static string Model([CallerFilePath] string src = "") =>
-            File.ReadAllText(Path.Combine(Path.GetDirectoryName(src), "Models", "insulate.xml"));
+        private static string Model() => Harness.Model("insulate.xml").ToString();
 
         private static XElement[] Insulation(XDocument d) =>
             d.Root.Elements("Element").Where(e => (string)e.Attribute("class") == "PipeInsulation").ToArray();

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -12,8 +11,7 @@ namespace ZalnoFen.Tests
     {
         private const string SteelToPp = "#4=Водопровод PN20\nclick #5\n";
 
-        private static XDocument Model([CallerFilePath] string src = "") =>
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", "replace_batch.xml"));
+        private static XDocument Model() => Harness.Model("replace_batch.xml");
 
         private static XElement El(XDocument d, string id) =>
             d.Root.Elements("Element").Single(e => (string)e.Attribute("id") == id);

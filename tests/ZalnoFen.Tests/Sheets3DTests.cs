@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -12,8 +11,7 @@ namespace ZalnoFen.Tests
     {
         private const string Cmd = "ZalnoFen.CreateSheetsFrom3DViewsCmd";
 
-        private static XDocument Model([CallerFilePath] string src = "") =>
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", "sheets3d.xml"));
+        private static XDocument Model() => Harness.Model("sheets3d.xml");
 
         private static XElement[] Of(XDocument d, string cls) =>
             d.Root.Elements("Element").Where(e => (string)e.Attribute("class") == cls).ToArray();

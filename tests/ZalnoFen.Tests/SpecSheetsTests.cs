@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Xunit;
 
@@ -15,8 +14,7 @@ namespace ZalnoFen.Tests
     {
         private const string Cmd = "ZalnoFen.CreateSpecSheetsCmd";
 
-        private static XDocument Model([CallerFilePath] string src = "") =>
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(src), "Models", "specsheets.xml"));
+        private static XDocument Model() => Harness.Model("specsheets.xml");
 
         private static XElement[] Of(XDocument d, string cls) =>
             d.Root.Elements("Element").Where(e => (string)e.Attribute("class") == cls).ToArray();

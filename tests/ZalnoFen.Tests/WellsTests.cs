@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using VK_Core.Wells;
 using Xunit;
@@ -13,8 +12,7 @@ namespace ZalnoFen.Tests
     // Строки: 1 — авто-диаметр; 2 — слишком мелкая; 3 — Ø1500 с горловиной 1000 и люком Л.
     public class WellsTests
     {
-        private static string Model([CallerFilePath] string src = "") =>
-            File.ReadAllText(Path.Combine(Path.GetDirectoryName(src), "Models", "nvk_wells.xml"));
+        private static string Model() => Harness.Model("nvk_wells.xml").ToString();
 
         private static XElement One(XDocument d, string typeId) =>
             d.Root.Elements("Element").Single(e => (string)e.Attribute("typeId") == typeId);
