@@ -15,12 +15,6 @@ namespace Autodesk.Revit.DB
 
         internal IndependentTag() { }
 
-        public XYZ TagHeadPosition
-        {
-            get => PointField;
-            set { Doc.EnsureModifiable(); PointField = value; }
-        }
-
         public bool HasLeader
         {
             get => HasLeaderField;
@@ -45,7 +39,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId TaggedLocalElementId => TaggedIdField;
-        public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId> { TaggedIdField };
 
         internal override IEnumerable<ElementId> DependsOn() => base.DependsOn().Concat(new[] { TaggedIdField });
 

@@ -84,7 +84,6 @@ namespace Autodesk.Revit.DB
 
         public Category get_Item(BuiltInCategory categoryId) => _map.TryGetValue(categoryId, out var c) ? c : null;
         public int Size => _map.Count;
-        public bool IsEmpty => _map.Count == 0;
         public IEnumerator GetEnumerator() => _map.Values.GetEnumerator();
     }
 
@@ -99,10 +98,8 @@ namespace Autodesk.Revit.DB
         internal readonly List<Category> Items = new List<Category>();
         public CategorySet() { }
         public bool Insert(Category category) { if (category == null || Items.Contains(category)) return false; Items.Add(category); return true; }
-        public int Erase(Category category) => Items.Remove(category) ? 1 : 0;
         public bool Contains(Category category) => Items.Contains(category);
         public int Size => Items.Count;
-        public bool IsEmpty => Items.Count == 0;
         public void Clear() => Items.Clear();
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
         internal CategorySet Copy() { var c = new CategorySet(); c.Items.AddRange(Items); return c; }

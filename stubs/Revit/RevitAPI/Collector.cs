@@ -55,13 +55,11 @@ namespace Autodesk.Revit.DB
             return Add(type.IsInstanceOfType);
         }
         public FilteredElementCollector OfCategory(BuiltInCategory category) => Add(e => e.Bic == category);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Add(e => e.Bic != BuiltInCategory.INVALID && (long)(int)e.Bic == categoryId.Value);
         public FilteredElementCollector WhereElementIsElementType() => Add(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Add(e => !(e is ElementType));
 
         public IList<Element> ToElements() => Source().ToList();
         public ICollection<ElementId> ToElementIds() => Source().Select(e => e.Id).ToList();
-        public Element FirstElement() => Source().FirstOrDefault();
 
         public IEnumerator<Element> GetEnumerator() => Source().ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

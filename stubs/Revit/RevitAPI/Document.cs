@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings { get; }
         public string Title { get; internal set; }
         public string PathName { get; internal set; }
-        public bool IsFamilyDocument => false;
         public bool IsReadOnly => false;
         public bool IsModifiable => CurrentTransaction != null;
         public View ActiveView => GetElement(ActiveViewId) as View;

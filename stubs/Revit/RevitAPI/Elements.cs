@@ -72,9 +72,6 @@ namespace Autodesk.Revit.DB
             return d == null ? null : new Parameter(this, d);
         }
 
-        public IList<Parameter> GetParameters(string name) =>
-            ParamsDict.Values.Where(p => p.Name == name).Select(p => new Parameter(this, p)).ToList();
-
         public Parameter get_Parameter(BuiltInParameter parameterId)
         {
             if (ParamsDict.TryGetValue(ParamData.KeyOf(null, parameterId), out var d)) return new Parameter(this, d);
@@ -282,7 +279,6 @@ namespace Autodesk.Revit.DB
             set { Doc.EnsureModifiable(); SetStoredValue(BuiltInParameter.LEVEL_ELEV, StorageType.Double, value); }
         }
 
-        public double ProjectElevation => Elevation;
 
         internal override Parameter Computed(BuiltInParameter bip) =>
             bip == BuiltInParameter.DATUM_TEXT ? ReadOnly(bip, StorageType.String, () => Name) : base.Computed(bip);

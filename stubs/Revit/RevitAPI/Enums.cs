@@ -134,7 +134,6 @@ namespace Autodesk.Revit.DB
     public enum LeaderEndCondition { Attached = 0, Free = 1 }
     public enum HorizontalTextAlignment { Left = 1, Center = 2, Right = 4 }
     public enum VerticalTextAlignment { Top = 8, Middle = 16, Bottom = 32 }
-    public enum SetComparisonResult { Disjoint = 4, Overlap = 8, Subset = 16, Superset = 32, Equal = 64 }
 }
 
 namespace Autodesk.Revit.DB.Structure

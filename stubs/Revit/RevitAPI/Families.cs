@@ -103,7 +103,6 @@ namespace Autodesk.Revit.DB
             set => ChangeTypeId(value.Id);
         }
 
-        public Element Host => Doc.GetElement(HostIdField);
         public StructuralType StructuralType { get; internal set; } = StructuralType.NonStructural;
 
         public XYZ HandOrientation => new XYZ(Math.Cos(RotationField), Math.Sin(RotationField), 0);
@@ -265,14 +264,6 @@ namespace Autodesk.Revit.Creation
             return Doc.AddNew(dc);
         }
 
-        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
-        {
-            Doc.EnsureModifiable();
-            var mc = geometryCurve is Line ? new ModelLine() : new ModelCurve();
-            mc.CurveField = geometryCurve;
-            mc.SketchPlaneIdField = sketchPlane.Id;
-            return Doc.AddNew(mc);
-        }
     }
 
     public abstract partial class FamilyItemFactory : ItemFactoryBase

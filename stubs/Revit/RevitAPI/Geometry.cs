@@ -75,7 +75,6 @@ namespace Autodesk.Revit.DB
         public abstract bool IsBound { get; }
         public abstract double Length { get; }
         public abstract XYZ GetEndPoint(int index);
-        public abstract XYZ Evaluate(double parameter, bool normalized);
         public abstract IntersectionResult Project(XYZ point);
         public abstract Curve CreateTransformed(Transform transform);
         public abstract Curve CreateReversed();
@@ -108,7 +107,6 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ Origin => _origin;
-        public XYZ Direction => _dir;
         public override bool IsBound => _bound;
         public override double Length => _length;
 
@@ -118,12 +116,6 @@ namespace Autodesk.Revit.DB
             if (index == 0) return _origin;
             if (index == 1) return _origin + _dir * _length;
             throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index));
-        }
-
-        public override XYZ Evaluate(double parameter, bool normalized)
-        {
-            if (normalized && !_bound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
-            return _origin + _dir * (normalized ? parameter * _length : parameter);
         }
 
         public override IntersectionResult Project(XYZ point)
@@ -184,8 +176,6 @@ namespace Autodesk.Revit.DB
             _curves.Add(curve);
         }
 
-        public int NumberOfCurves() => _curves.Count;
-        public bool IsOpen() => _curves.Count == 0 || !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
         public CurveLoopIterator GetEnumerator() => new CurveLoopIterator(_curves);
         IEnumerator<Curve> IEnumerable<Curve>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -38,8 +38,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
-        public XYZ GlobalPoint { get; set; }
     }
 
     public partial class ElementSet : IEnumerable
@@ -48,7 +46,6 @@ namespace Autodesk.Revit.DB
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
         public bool Contains(Element e) => _items.Contains(e);
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }

@@ -35,7 +35,6 @@ namespace Autodesk.Revit.DB
         private IEnumerable<(long, int, long, int)> Links =>
             _owner.Doc.Connections.Where(k => k.Item1 == _owner.IdField.Value && k.Item2 == Id);
 
-        public bool IsConnected => Links.Any();
 
         public ConnectorSet AllRefs =>
             new ConnectorSet(Links.Select(k => new Connector(_owner.Doc.GetElement(new ElementId(k.Item3)), k.Item4)));
@@ -47,7 +46,6 @@ namespace Autodesk.Revit.DB
         public ConnectorSet() { _items = new List<Connector>(); }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Connector c) { _items.Add(c); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -83,7 +81,6 @@ namespace Autodesk.Revit.DB
 
         public ConnectorManager ConnectorManager => new ConnectorManager(this, new[] { 0, 1 });
         public MEPSystem MEPSystem => System;
-        public Level ReferenceLevel => Doc.GetElement(LevelIdField) as Level;
 
         public virtual double Diameter
         {

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Autodesk.Revit.DB
 {
@@ -38,7 +37,6 @@ namespace Autodesk.Revit.DB
     {
         public abstract string Name { get; }
         public abstract ForgeTypeId GetDataType();
-        public virtual ForgeTypeId GetGroupTypeId() => GroupTypeId.Data;
     }
 
     public partial class InternalDefinition : Definition
@@ -82,32 +80,6 @@ namespace Autodesk.Revit.DB
         public int AsInteger() => Raw is int i ? i : 0;
         public string AsString() => StorageType == StorageType.String ? Raw as string : null;
         public ElementId AsElementId() => Raw as ElementId ?? ElementId.InvalidElementId;
-
-        public string AsValueString()
-        {
-            var v = Raw;
-            switch (v)
-            {
-                case null: return null;
-                case double d when IsLength(): return Math.Round(d * 304.8).ToString(CultureInfo.InvariantCulture);
-                case double d when _meta.Spec == SpecTypeId.Volume: return (d * 0.028316846592).ToString("0.00", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("0.###", CultureInfo.InvariantCulture);
-                case int i when _meta.Spec == SpecTypeId.Boolean.YesNo: return i != 0 ? "Да" : "Нет";
-                case int i: return i.ToString(CultureInfo.InvariantCulture);
-                case ElementId id: return _elem.Document.GetElement(id)?.Name ?? "";
-                default: return v.ToString();
-            }
-        }
-
-        private static readonly HashSet<BuiltInParameter> LengthBips = new HashSet<BuiltInParameter>
-        {
-            BuiltInParameter.LEVEL_ELEV, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER,
-            BuiltInParameter.RBS_PIPE_INNER_DIAM_PARAM, BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE,
-            BuiltInParameter.SHEET_WIDTH, BuiltInParameter.SHEET_HEIGHT, BuiltInParameter.CURVE_ELEM_LENGTH,
-            BuiltInParameter.INSTANCE_ELEVATION_PARAM, BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, BuiltInParameter.ROOM_UPPER_OFFSET,
-        };
-
-        private bool IsLength() => _meta.Spec == SpecTypeId.Length || _meta.Spec == SpecTypeId.PipeSize || LengthBips.Contains(_meta.Bip);
 
         public bool Set(double value) => SetRaw(StorageType.Double, value);
         public bool Set(int value) => SetRaw(StorageType.Integer, value);

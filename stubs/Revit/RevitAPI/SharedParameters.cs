@@ -53,7 +53,6 @@ namespace Autodesk.Revit.DB
         public Definition this[string name] => get_Item(name);
 
         public int Size => Items.Count;
-        public bool IsEmpty => Items.Count == 0;
         public bool Contains(Definition definition) => Items.Contains(definition);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
@@ -92,7 +91,6 @@ namespace Autodesk.Revit.DB
         public DefinitionGroup this[string name] => get_Item(name);
 
         public int Size => Items.Count;
-        public bool IsEmpty => Items.Count == 0;
 
         public DefinitionGroup Create(string name)
         {
@@ -202,7 +200,6 @@ namespace Autodesk.Revit.DB
         internal BindingMap(Document doc) { _doc = doc; }
 
         public int Size => Entries.Count;
-        public bool IsEmpty => Entries.Count == 0;
         public bool Contains(Definition key) => Find(key) != null;
 
         public Binding get_Item(Definition key)
@@ -277,7 +274,5 @@ namespace Autodesk.Revit.Creation
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding() => new InstanceBinding();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-        public TypeBinding NewTypeBinding() => new TypeBinding();
-        public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
     }
 }

@@ -15,10 +15,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { _doc = document; _name = name; }
 
         public string GetName() => _name;
-        public void SetName(string name) => _name = name;
-        public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public bool IsValidObject => true;
 
         public TransactionStatus Start(string name) { _name = name; return Start(); }
@@ -71,11 +68,8 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name) { _doc = document; _name = name; }
 
         public bool IsValidObject => true;
-        public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public string GetName() => _name;
-        public void SetName(string name) => _name = name;
 
         public TransactionStatus Start(string name) { _name = name; return Start(); }
 

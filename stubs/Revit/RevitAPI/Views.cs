@@ -280,16 +280,8 @@ namespace Autodesk.Revit.DB
 
         internal Viewport() { Bic = BuiltInCategory.OST_Viewports; }
 
-        public ElementId SheetId => OwnerViewIdField;
-        public ElementId ViewId => ViewIdField;
 
         public XYZ GetBoxCenter() => PointField;
-
-        public void SetBoxCenter(XYZ newCenterPoint)
-        {
-            Doc.EnsureModifiable();
-            PointField = newCenterPoint;
-        }
 
         public Outline GetBoxOutline()
         {
@@ -340,7 +332,6 @@ namespace Autodesk.Revit.DB
 
         internal ScheduleSheetInstance() { Bic = BuiltInCategory.OST_ScheduleGraphics; }
 
-        public ElementId ScheduleId => ScheduleIdField;
 
         /// <summary>Левый верхний угол таблицы на листе.</summary>
         public XYZ Point
