@@ -126,16 +126,8 @@ namespace ZalnoFen
 
                         // На первом листе выключаем «Девятиграфка» экземплярным параметром штампа
                         var tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
-                        using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
-                        {
-                            tx.Start();
-                            SetInstanceYesNo(tbInst, FIRST_TB_PARAM_OFF_NAME, false);
-
-                            // На первом листе выставляем маркеры «Да»
-                            SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                            SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
-                            tx.Commit();
-                        }
+                        // На первом листе выставляем маркеры «Да»
+                        SetSheetMarks(doc, sheet, tbInst, FIRST_TB_PARAM_OFF_NAME, false);
 
                         // геометрия/поля
                         var (sheetW, sheetH) = GetPaperSize(doc, sheet);
@@ -170,14 +162,7 @@ namespace ZalnoFen
                                     tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
 
                                     // Задаёт значения по УМОЛЧАНИЮ для новых листов
-                                    using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
-                                    {
-                                        tx.Start();
-                                        SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
-                                        SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                                        SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
-                                        tx.Commit();
-                                    }
+                                    SetSheetMarks(doc, sheet, tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
 
                                     var sz2 = GetPaperSize(doc, sheet);
                                     sheetW = sz2.Item1; sheetH = sz2.Item2;
@@ -204,14 +189,7 @@ namespace ZalnoFen
                                 {
                                     sheet = CreateSheet(doc, tbNext.Id, NextNum(usedNumbers), SHEET_NAME);
                                     tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
-                                    using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
-                                    {
-                                        tx.Start();
-                                        SetInstanceYesNo(tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
-                                        SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                                        SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
-                                        tx.Commit();
-                                    }
+                                    SetSheetMarks(doc, sheet, tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
 
                                     var sz2 = GetPaperSize(doc, sheet);
                                     sheetW = sz2.Item1; sheetH = sz2.Item2;
@@ -366,6 +344,19 @@ namespace ZalnoFen
         }
 
         // ========== УТИЛИТЫ ПАРАМЕТРОВ ==========
+
+        // Маркеры листа/штампа (Да/Нет + «Раздел проекта»): параметры меняются только в транзакции
+        private static void SetSheetMarks(Document doc, ViewSheet sheet, FamilyInstance tbInst, string yesNoName, bool yesNo)
+        {
+            using (var tx = new Transaction(doc, "ZalnoFen: параметры листа"))
+            {
+                tx.Start();
+                SetInstanceYesNo(tbInst, yesNoName, yesNo);
+                SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
+                SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                tx.Commit();
+            }
+        }
 
         // Только YES/NO
         private static void SetInstanceYesNo(Element elem, string name, bool val)
