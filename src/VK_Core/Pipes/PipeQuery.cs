@@ -35,19 +35,10 @@ namespace VK_Core.Pipes
         }
 
         // Латиница, похожая на кириллицу, → кириллица; верхний регистр, без пробелов по краям
-        private static readonly Dictionary<char, char> LookAlike = new Dictionary<char, char>
-        {
-            {'A','А'}, {'B','В'}, {'C','С'}, {'E','Е'}, {'H','Н'}, {'K','К'}, {'M','М'},
-            {'O','О'}, {'P','Р'}, {'T','Т'}, {'X','Х'}, {'Y','У'}
-        };
-
         private static string NormalizeAbbr(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return "";
-            var ch = s.Trim().ToUpperInvariant().ToCharArray();
-            for (int i = 0; i < ch.Length; i++)
-                if (LookAlike.TryGetValue(ch[i], out var to)) ch[i] = to;
-            return new string(ch);
+            return LookAlike.ToCyrillicUpper(s.Trim());
         }
     }
 }

@@ -9,10 +9,6 @@ namespace VK_Core.Wells
     /// <summary>Поиск типов ЖБИ в документе по имени с учётом разных написаний.</summary>
     public static class SymbolSearch
     {
-        // Латинские буквы, похожие на кириллические
-        private const string LATIN = "ABCEHKMOPTXY";
-        private const string CYRILLIC = "АВСЕНКМОРТХУ";
-
         /// <summary>
         /// Типы семейств документа по именам: "КС10.9", "КС 10-9", "КС-10.9", "KC10.9" (латиница) — одно и то же.
         /// Найденные неактивные типы активируются. missing — не найденные имена, suggestions — для каждого
@@ -63,8 +59,7 @@ namespace VK_Core.Wells
         // Ключ имени: заглавные, латиница → кириллица, буквы и числа через пробел ("КС 10 9")
         internal static string Key(string name)
         {
-            string up = new string((name ?? "").ToUpperInvariant()
-                .Select(c => LATIN.IndexOf(c) >= 0 ? CYRILLIC[LATIN.IndexOf(c)] : c).ToArray());
+            string up = LookAlike.ToCyrillicUpper(name);
             return string.Join(" ", Regex.Matches(up, @"\p{L}+|\d+").Cast<Match>().Select(m => m.Value));
         }
 
