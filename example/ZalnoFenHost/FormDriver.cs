@@ -10,7 +10,7 @@ namespace ZalnoFenHost
 {
     /// <summary>
     /// На Application.Idle: новое верхнее окно печатается ([Form] заголовок и элементы #n),
-    /// затем читаются команды: "#n=значение", "#n[строка,столбец]=значение", "click #n";
+    /// затем читаются команды: "#n=значение", "click #n";
     /// пустая строка или конец ввода закрывают окно с Cancel. MessageBox печатается и закрывается с OK.
     /// </summary>
     internal static class FormDriver
@@ -55,8 +55,8 @@ namespace ZalnoFenHost
                     ((Button)_items[int.Parse(click.Groups[1].Value) - 1]).PerformClick();
                     return;
                 }
-                var set = Regex.Match(line, @"^#(\d+)(?:\[(\d+),(\d+)\])?=(.*)$");
-                if (set.Success) Set(_items[int.Parse(set.Groups[1].Value) - 1], set.Groups[2].Value, set.Groups[3].Value, set.Groups[4].Value);
+                var set = Regex.Match(line, @"^#(\d+)=(.*)$");
+                if (set.Success) Set(_items[int.Parse(set.Groups[1].Value) - 1], set.Groups[2].Value);
             }
             f.DialogResult = DialogResult.Cancel;
         }
@@ -65,7 +65,7 @@ namespace ZalnoFenHost
         {
             foreach (Control c in controls)
             {
-                if (!(c is Label || c is ButtonBase || c is TextBoxBase || c is ComboBox || c is CheckedListBox || c is DataGridView))
+                if (!(c is Label || c is ButtonBase || c is TextBoxBase || c is ComboBox || c is CheckedListBox))
                 {
                     Print(c.Controls);
                     continue;
@@ -86,20 +86,13 @@ namespace ZalnoFenHost
                     var items = cmb.Items.Cast<object>().Select(cmb.GetItemText);
                     Console.WriteLine(head + " = " + cmb.Text + " (" + string.Join("; ", items) + ")");
                 }
-                else if (c is DataGridView g)
-                {
-                    Console.WriteLine(head + ": " + string.Join(" | ", g.Columns.Cast<DataGridViewColumn>().Select(col => col.HeaderText)));
-                    foreach (DataGridViewRow r in g.Rows)
-                        Console.WriteLine("   [" + (r.Index + 1) + "] " + string.Join(" | ", r.Cells.Cast<DataGridViewCell>().Select(cell => cell.FormattedValue)));
-                }
                 else Console.WriteLine(head + " \"" + c.Text + "\"");
             }
         }
 
-        static void Set(Control c, string row, string col, string value)
+        static void Set(Control c, string value)
         {
-            if (c is DataGridView g) g.Rows[int.Parse(row) - 1].Cells[int.Parse(col) - 1].Value = value;
-            else if (c is CheckedListBox clb)
+            if (c is CheckedListBox clb)
             {
                 var nums = value.Split(',').Select(s => s.Trim()).ToList();
                 for (int i = 0; i < clb.Items.Count; i++) clb.SetItemChecked(i, nums.Contains((i + 1).ToString()));
