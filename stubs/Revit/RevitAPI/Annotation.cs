@@ -32,12 +32,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public TagOrientation TagOrientation
-        {
-            get => OrientationField;
-            set { Doc.EnsureModifiable(); OrientationField = value; }
-        }
-
         public ElementId TaggedLocalElementId => TaggedIdField;
 
         internal override IEnumerable<ElementId> DependsOn() => base.DependsOn().Concat(new[] { TaggedIdField });
@@ -105,7 +99,6 @@ namespace Autodesk.Revit.DB
 
     public partial class TextNoteOptions
     {
-        public TextNoteOptions() { TypeId = ElementId.InvalidElementId; }
         public TextNoteOptions(ElementId typeId) { TypeId = typeId; }
         public ElementId TypeId { get; set; }
         public HorizontalTextAlignment HorizontalAlignment { get; set; } = HorizontalTextAlignment.Left;
@@ -120,30 +113,6 @@ namespace Autodesk.Revit.DB
         internal VerticalTextAlignment VAlignField = VerticalTextAlignment.Top;
 
         internal TextElement() { }
-
-        public string Text
-        {
-            get => TextField;
-            set { Doc.EnsureModifiable(); TextField = value ?? ""; }
-        }
-
-        public XYZ Coord
-        {
-            get => PointField;
-            set { Doc.EnsureModifiable(); PointField = value; }
-        }
-
-        public HorizontalTextAlignment HorizontalAlignment
-        {
-            get => HAlignField;
-            set { Doc.EnsureModifiable(); HAlignField = value; }
-        }
-
-        public VerticalTextAlignment VerticalAlignment
-        {
-            get => VAlignField;
-            set { Doc.EnsureModifiable(); VAlignField = value; }
-        }
 
         internal override void ReadXml(XElement x)
         {
@@ -165,11 +134,6 @@ namespace Autodesk.Revit.DB
     public partial class TextNote : TextElement
     {
         internal TextNote() { Bic = BuiltInCategory.OST_TextNotes; }
-
-        public TextNoteType TextNoteType => Doc.GetElement(TypeIdField) as TextNoteType;
-
-        public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId) =>
-            Create(document, viewId, position, text, new TextNoteOptions(typeId));
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {

@@ -12,12 +12,9 @@ namespace Autodesk.Revit.DB
         internal static readonly Dictionary<BuiltInCategory, (string Name, CategoryType Type, bool Bindable)> Known =
             new Dictionary<BuiltInCategory, (string, CategoryType, bool)>
             {
-                { BuiltInCategory.OST_Walls, ("Стены", CategoryType.Model, true) },
-                { BuiltInCategory.OST_Floors, ("Перекрытия", CategoryType.Model, true) },
                 { BuiltInCategory.OST_Lines, ("Линии", CategoryType.Model, false) },
                 { BuiltInCategory.OST_GenericModel, ("Обобщенные модели", CategoryType.Model, true) },
                 { BuiltInCategory.OST_Rooms, ("Помещения", CategoryType.Model, true) },
-                { BuiltInCategory.OST_Grids, ("Оси", CategoryType.Annotation, true) },
                 { BuiltInCategory.OST_Levels, ("Уровни", CategoryType.Annotation, true) },
                 { BuiltInCategory.OST_Views, ("Виды", CategoryType.Model, true) },
                 { BuiltInCategory.OST_TitleBlocks, ("Основные надписи", CategoryType.Annotation, true) },
@@ -27,11 +24,6 @@ namespace Autodesk.Revit.DB
                 { BuiltInCategory.OST_Schedules, ("Спецификации", CategoryType.Internal, false) },
                 { BuiltInCategory.OST_MechanicalEquipment, ("Оборудование", CategoryType.Model, true) },
                 { BuiltInCategory.OST_PlumbingFixtures, ("Сантехнические приборы", CategoryType.Model, true) },
-                { BuiltInCategory.OST_StructuralFoundation, ("Фундамент несущей конструкции", CategoryType.Model, true) },
-                { BuiltInCategory.OST_StructuralFraming, ("Каркас несущий", CategoryType.Model, true) },
-                { BuiltInCategory.OST_StructuralColumns, ("Несущие колонны", CategoryType.Model, true) },
-                { BuiltInCategory.OST_SpecialityEquipment, ("Специальное оборудование", CategoryType.Model, true) },
-                { BuiltInCategory.OST_DetailComponents, ("Элементы узлов", CategoryType.Annotation, true) },
                 { BuiltInCategory.OST_Sheets, ("Листы", CategoryType.Model, true) },
                 { BuiltInCategory.OST_ProjectInformation, ("Сведения о проекте", CategoryType.Model, true) },
                 { BuiltInCategory.OST_GenericModelTags, ("Марки обобщенных моделей", CategoryType.Annotation, false) },
@@ -65,8 +57,6 @@ namespace Autodesk.Revit.DB
         public bool AllowsBoundParameters { get; }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
-        public static Category GetCategory(Document document, ElementId categoryId) =>
-            document.Settings.Categories.get_Item((BuiltInCategory)(int)categoryId.Value);
 
         public override bool Equals(object obj) => obj is Category c && c.BuiltInCategory == BuiltInCategory;
         public override int GetHashCode() => (int)BuiltInCategory;
@@ -83,7 +73,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Category get_Item(BuiltInCategory categoryId) => _map.TryGetValue(categoryId, out var c) ? c : null;
-        public int Size => _map.Count;
         public IEnumerator GetEnumerator() => _map.Values.GetEnumerator();
     }
 
@@ -99,8 +88,6 @@ namespace Autodesk.Revit.DB
         public CategorySet() { }
         public bool Insert(Category category) { if (category == null || Items.Contains(category)) return false; Items.Add(category); return true; }
         public bool Contains(Category category) => Items.Contains(category);
-        public int Size => Items.Count;
-        public void Clear() => Items.Clear();
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
         internal CategorySet Copy() { var c = new CategorySet(); c.Items.AddRange(Items); return c; }
     }

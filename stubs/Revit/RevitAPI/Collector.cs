@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _doc;
         private readonly ElementId _viewId;
-        private readonly ICollection<ElementId> _ids;
         private readonly List<Func<Element, bool>> _filters = new List<Func<Element, bool>>();
 
         public FilteredElementCollector(Document document) { _doc = document; }
@@ -23,16 +22,9 @@ namespace Autodesk.Revit.DB
             _doc = document; _viewId = viewId;
         }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) { _doc = document; _ids = elementIds; }
-
         private IEnumerable<Element> Source()
         {
             IEnumerable<Element> all = _doc.AllElements();
-            if (_ids != null)
-            {
-                var set = new HashSet<long>(_ids.Select(i => i.Value));
-                all = all.Where(e => set.Contains(e.IdField.Value));
-            }
             if (_viewId != null)
             {
                 var view = (View)_doc.GetElement(_viewId);

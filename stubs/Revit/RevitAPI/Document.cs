@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings { get; }
         public string Title { get; internal set; }
         public string PathName { get; internal set; }
-        public bool IsReadOnly => false;
         public bool IsModifiable => CurrentTransaction != null;
         public View ActiveView => GetElement(ActiveViewId) as View;
 
@@ -82,14 +81,6 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
-
-        public bool Save()
-        {
-            if (string.IsNullOrEmpty(PathName))
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has never been saved: use SaveAs.");
-            ModelFile.Save(this, PathName);
-            return true;
-        }
 
         public void SaveAs(string filepath)
         {

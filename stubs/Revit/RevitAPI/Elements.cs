@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
         }
 
         public virtual ElementId LevelId => LevelIdField;
-        public ElementId OwnerViewId => OwnerViewIdField;
         public bool ViewSpecific => OwnerViewIdField != ElementId.InvalidElementId;
 
         public Location Location =>
@@ -249,8 +248,6 @@ namespace Autodesk.Revit.DB
             get => Owner.PointField;
             set { Owner.Doc.EnsureModifiable(); Owner.MoveBy(value - Owner.PointField); }
         }
-
-        public double Rotation => Owner.RotationField;
     }
 
     public partial class LocationCurve : Location
@@ -325,8 +322,6 @@ namespace Autodesk.Revit.DB
             get => CurveField;
             set { Doc.EnsureModifiable(); CurveField = value; }
         }
-
-        public SketchPlane SketchPlane => Doc.GetElement(SketchPlaneIdField) as SketchPlane;
 
         internal override void ReadXml(XElement x)
         {

@@ -4,12 +4,9 @@ namespace Autodesk.Revit.DB
     public enum BuiltInCategory
     {
         INVALID = -1,
-        OST_Walls = -2000011,
-        OST_Floors = -2000032,
         OST_Lines = -2000051,
         OST_GenericModel = -2000151,
         OST_Rooms = -2000160,
-        OST_Grids = -2000220,
         OST_Levels = -2000240,
         OST_Views = -2000279,
         OST_TitleBlocks = -2000280,
@@ -19,11 +16,6 @@ namespace Autodesk.Revit.DB
         OST_Schedules = -2000573,
         OST_MechanicalEquipment = -2001140,
         OST_PlumbingFixtures = -2001160,
-        OST_StructuralFoundation = -2001300,
-        OST_StructuralFraming = -2001320,
-        OST_StructuralColumns = -2001330,
-        OST_SpecialityEquipment = -2001350,
-        OST_DetailComponents = -2002000,
         OST_Sheets = -2003100,
         OST_ProjectInformation = -2003101,
         OST_GenericModelTags = -2005020,
@@ -46,12 +38,7 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
-        ALL_MODEL_INSTANCE_COMMENTS = -1010106,
-        ALL_MODEL_TYPE_COMMENTS = -1010103,
-        ALL_MODEL_MARK = -1001203,
-        ALL_MODEL_DESCRIPTION = -1010104,
         ELEM_TYPE_PARAM = -1002052,
-        ELEM_FAMILY_PARAM = -1002051,
         ELEM_FAMILY_AND_TYPE_PARAM = -1002050,
         SYMBOL_NAME_PARAM = -1002002,
         SYMBOL_FAMILY_NAME_PARAM = -1002003,
@@ -64,10 +51,6 @@ namespace Autodesk.Revit.DB
         INSTANCE_FREE_HOST_OFFSET_PARAM = -1001364,
         CURVE_ELEM_LENGTH = -1004005,
         RBS_PIPE_DIAMETER_PARAM = -1140219,
-        RBS_PIPE_OUTER_DIAMETER = -1140227,
-        RBS_PIPE_INNER_DIAM_PARAM = -1140223,
-        RBS_PIPE_MATERIAL_PARAM = -1140224,
-        RBS_PIPE_SEGMENT_PARAM = -1140256,
         RBS_SYSTEM_ABBREVIATION_PARAM = -1140325,
         RBS_SYSTEM_NAME_PARAM = -1140326,
         RBS_PIPING_SYSTEM_TYPE_PARAM = -1140317,
@@ -75,11 +58,6 @@ namespace Autodesk.Revit.DB
         SHEET_WIDTH = -1007851,
         SHEET_HEIGHT = -1007850,
         SHEET_NUMBER = -1007401,
-        SHEET_NAME = -1007400,
-        VIEW_NAME = -1005000,
-        VIEW_SCALE = -1005003,
-        ROOM_NAME = -1006901,
-        ROOM_NUMBER = -1006900,
         ROOM_UPPER_OFFSET = -1006911,
     }
 
@@ -111,8 +89,6 @@ namespace Autodesk.Revit.DB
     }
 
     public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 19, Logical = 64, Reference = 128, AnyEnd = 129, NodeReference = 131, MasterSurface = 132, EndSurface = 133, BlankEnd = 134 }
 
     public enum PartType
     {

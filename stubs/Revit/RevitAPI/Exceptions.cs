@@ -3,25 +3,21 @@ namespace Autodesk.Revit.Exceptions
 {
     public partial class ApplicationException : System.ApplicationException
     {
-        public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
     }
 
     public partial class InvalidOperationException : ApplicationException
     {
-        public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
 
     public partial class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
     }
 
     public partial class ArgumentException : ApplicationException
     {
-        public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
     }
 
@@ -40,20 +36,10 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentsInconsistentException(string message) : base(message) { }
     }
 
-    public partial class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
-
     public partial class ModificationOutsideTransactionException : InvalidOperationException
     {
         public ModificationOutsideTransactionException()
             : base("Attempt to modify the model outside of transaction.") { }
-    }
-
-    public partial class ModificationForbiddenException : InvalidOperationException
-    {
-        public ModificationForbiddenException(string message) : base(message) { }
     }
 }
 

@@ -103,15 +103,10 @@ namespace Autodesk.Revit.DB
             set => ChangeTypeId(value.Id);
         }
 
-        public StructuralType StructuralType { get; internal set; } = StructuralType.NonStructural;
-
         public XYZ HandOrientation => new XYZ(Math.Cos(RotationField), Math.Sin(RotationField), 0);
         public XYZ FacingOrientation => new XYZ(-Math.Sin(RotationField), Math.Cos(RotationField), 0);
 
-        public MEPModel MEPModel =>
-            Bic == BuiltInCategory.OST_PipeFitting || Bic == BuiltInCategory.OST_PipeAccessory
-                ? new MechanicalFitting(this)
-                : new MEPModel(this);
+        public MEPModel MEPModel => new MEPModel(this);
 
         internal XYZ ConnectorOrigin(int index)
         {
@@ -198,7 +193,7 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Новый экземпляр типа: параметры экземпляра из семейства, коннекторы из типа (или семейства).</summary>
-        internal static FamilyInstance Place(Document doc, XYZ location, FamilySymbol symbol, Level level, Element host, XYZ refDir, ElementId ownerView)
+        internal static FamilyInstance Place(Document doc, XYZ location, FamilySymbol symbol, Level level, Element host, ElementId ownerView)
         {
             doc.EnsureModifiable();
             if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("symbol");
@@ -211,7 +206,6 @@ namespace Autodesk.Revit.DB
                 TypeIdField = symbol.Id,
                 Bic = symbol.Bic,
                 OwnerViewIdField = ownerView ?? ElementId.InvalidElementId,
-                RotationField = refDir == null ? 0.0 : Math.Atan2(refDir.Y, refDir.X),
             };
             if (host is Level hl) level = hl;
             else if (host != null)
@@ -241,17 +235,8 @@ namespace Autodesk.Revit.Creation
         internal readonly DB.Document Doc;
         internal ItemFactoryBase(DB.Document doc) { Doc = doc; }
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
-            FamilyInstance.Place(Doc, location, symbol, null, null, null, null);
-
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
-            FamilyInstance.Place(Doc, location, symbol, null, host, null, null);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-            FamilyInstance.Place(Doc, location, symbol, level, host, null, null);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType) =>
-            FamilyInstance.Place(Doc, location, symbol, null, host, referenceDirection, null);
+            FamilyInstance.Place(Doc, location, symbol, null, host, null);
 
         public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
         {
@@ -263,7 +248,6 @@ namespace Autodesk.Revit.Creation
             dc.OwnerViewIdField = view.Id;
             return Doc.AddNew(dc);
         }
-
     }
 
     public abstract partial class FamilyItemFactory : ItemFactoryBase
@@ -276,6 +260,6 @@ namespace Autodesk.Revit.Creation
         internal Document(DB.Document doc) : base(doc) { }
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-            FamilyInstance.Place(Doc, location, symbol, level, null, null, null);
+            FamilyInstance.Place(Doc, location, symbol, level, null, null);
     }
 }

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
         public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
 
-        public XYZ() : this(0, 0, 0) { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -39,14 +38,12 @@ namespace Autodesk.Revit.DB
             return l < 1e-12 ? new XYZ(0, 0, 0) : Divide(l);
         }
 
-        public bool IsAlmostEqualTo(XYZ s) => IsAlmostEqualTo(s, 1e-9);
         public bool IsAlmostEqualTo(XYZ s, double tolerance) => DistanceTo(s) <= tolerance;
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
         public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double k) => a.Multiply(k);
-        public static XYZ operator *(double k, XYZ a) => a.Multiply(k);
         public static XYZ operator /(XYZ a, double k) => a.Divide(k);
 
         public override string ToString() =>
@@ -56,7 +53,6 @@ namespace Autodesk.Revit.DB
     public partial class UV
     {
         public static UV Zero { get; } = new UV(0, 0);
-        public UV() : this(0, 0) { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
@@ -79,7 +75,6 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform transform);
         public abstract Curve CreateReversed();
         public abstract IList<XYZ> Tessellate();
-        public double Distance(XYZ point) => Project(point).Distance;
     }
 
     public partial class Line : Curve
@@ -106,7 +101,6 @@ namespace Autodesk.Revit.DB
             return new Line(origin, direction.Normalize(), double.PositiveInfinity, false);
         }
 
-        public XYZ Origin => _origin;
         public override bool IsBound => _bound;
         public override double Length => _length;
 
@@ -160,13 +154,6 @@ namespace Autodesk.Revit.DB
     public partial class CurveLoop : IEnumerable<Curve>
     {
         private readonly List<Curve> _curves = new List<Curve>();
-
-        public static CurveLoop Create(IList<Curve> curves)
-        {
-            var loop = new CurveLoop();
-            foreach (var c in curves) loop.Append(c);
-            return loop;
-        }
 
         public void Append(Curve curve)
         {
@@ -258,7 +245,6 @@ namespace Autodesk.Revit.DB
 
     public partial class BoundingBoxUV
     {
-        public BoundingBoxUV() { }
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; set; } = UV.Zero;
         public UV Max { get; set; } = UV.Zero;

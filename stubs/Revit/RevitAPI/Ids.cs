@@ -10,9 +10,7 @@ namespace Autodesk.Revit.DB
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
         public ElementId(long id) { Value = id; }
-        public ElementId(int id) { Value = id; }
         public ElementId(BuiltInCategory id) { Value = (int)id; }
-        public ElementId(BuiltInParameter id) { Value = (int)id; }
 
         public long Value { get; }
 
@@ -24,8 +22,6 @@ namespace Autodesk.Revit.DB
 
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
     }
 
     /// <summary>Ссылка на элемент (только на элемент целиком).</summary>
@@ -43,10 +39,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementSet : IEnumerable
     {
         private readonly List<Element> _items = new List<Element>();
-        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public int Size => _items.Count;
-        public void Clear() => _items.Clear();
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
 
         public Element Owner => _owner;
         public int Id { get; }
-        public ConnectorType ConnectorType => ConnectorType.End;
 
         public Domain Domain =>
             _owner is MEPCurve || (_owner is FamilyInstance && _owner.Bic != BuiltInCategory.INVALID
@@ -28,10 +27,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin =>
             _owner is MEPCurve c ? c.CurveField.GetEndPoint(Id) : ((FamilyInstance)_owner).ConnectorOrigin(Id);
 
-        public MEPSystem MEPSystem => _owner.System;
-
-        public ConnectorManager ConnectorManager => _owner is MEPCurve c ? c.ConnectorManager : ((FamilyInstance)_owner).MEPModel.ConnectorManager;
-
         private IEnumerable<(long, int, long, int)> Links =>
             _owner.Doc.Connections.Where(k => k.Item1 == _owner.IdField.Value && k.Item2 == Id);
 
@@ -43,10 +38,7 @@ namespace Autodesk.Revit.DB
     public partial class ConnectorSet : IEnumerable
     {
         private readonly List<Connector> _items;
-        public ConnectorSet() { _items = new List<Connector>(); }
         internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool Insert(Connector c) { _items.Add(c); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -56,7 +48,6 @@ namespace Autodesk.Revit.DB
         private readonly IEnumerable<int> _indices;
         internal ConnectorManager(Element owner, IEnumerable<int> indices) { _owner = owner; _indices = indices; }
 
-        public Element Owner => _owner;
         public ConnectorSet Connectors => new ConnectorSet(_indices.Select(i => new Connector(_owner, i)));
     }
 
@@ -67,12 +58,6 @@ namespace Autodesk.Revit.DB
 
         public ConnectorManager ConnectorManager =>
             Owner.ConnectorsField.Count == 0 ? null : new ConnectorManager(Owner, Owner.ConnectorsField.Select(c => c.Index).ToList());
-    }
-
-    public partial class MechanicalFitting : MEPModel
-    {
-        internal MechanicalFitting(FamilyInstance owner) : base(owner) { }
-        public PartType PartType => Owner.Symbol?.Family?.PartTypeField ?? PartType.Undefined;
     }
 
     public partial class MEPCurve : Element
@@ -137,16 +122,13 @@ namespace Autodesk.Revit.DB
 
     public partial class MEPSize
     {
-        public MEPSize(double nominalDiameter, double innerDiameter, double outerDiameter, bool usedInSizeLists, bool usedInSizing)
+        public MEPSize(double nominalDiameter, double innerDiameter, double outerDiameter)
         {
             NominalDiameter = nominalDiameter; InnerDiameter = innerDiameter; OuterDiameter = outerDiameter;
-            UsedInSizeLists = usedInSizeLists; UsedInSizing = usedInSizing;
         }
         public double NominalDiameter { get; }
         public double InnerDiameter { get; }
         public double OuterDiameter { get; }
-        public bool UsedInSizeLists { get; }
-        public bool UsedInSizing { get; }
     }
 
     /// <summary>Сегмент: материал и типоразмеры (в файле — атрибут material и дочерние Size nominal/inner/outer, футы).</summary>
@@ -166,7 +148,7 @@ namespace Autodesk.Revit.DB
             MaterialIdField = ModelFile.Id(x, "material");
             SizesField = x.Elements("Size").Select(z => new MEPSize(ModelFile.Dbl((string)z.Attribute("nominal")),
                 ModelFile.Dbl((string)z.Attribute("inner") ?? (string)z.Attribute("nominal")),
-                ModelFile.Dbl((string)z.Attribute("outer") ?? (string)z.Attribute("nominal")), true, true)).ToList();
+                ModelFile.Dbl((string)z.Attribute("outer") ?? (string)z.Attribute("nominal")))).ToList();
         }
 
         internal override void WriteXml(XElement x)
@@ -200,8 +182,6 @@ namespace Autodesk.Revit.DB
     public abstract partial class InsulationLiningBase : Element
     {
         internal InsulationLiningBase() { }
-
-        public ElementId HostElementId => HostIdField;
 
         public static ICollection<ElementId> GetInsulationIds(Document document, ElementId elementId) =>
             document.AllElements().OfType<PipeInsulation>().Where(i => i.HostIdField == elementId).Select(i => i.Id).ToList();
@@ -242,12 +222,6 @@ namespace Autodesk.Revit.DB.Plumbing
     public partial class Pipe : MEPCurve
     {
         internal Pipe() { Bic = BuiltInCategory.OST_PipeCurves; }
-
-        public PipeType PipeType
-        {
-            get => Doc.GetElement(TypeIdField) as PipeType;
-            set => ChangeTypeId(value.Id);
-        }
     }
 
     public partial class PipeInsulationType : ElementType
@@ -258,12 +232,6 @@ namespace Autodesk.Revit.DB.Plumbing
     public partial class PipeInsulation : InsulationLiningBase
     {
         internal PipeInsulation() { Bic = BuiltInCategory.OST_PipeInsulations; }
-
-        public double Thickness
-        {
-            get => StoredValue(BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE) is double d ? d : 0.0;
-            set { Doc.EnsureModifiable(); SetStoredValue(BuiltInParameter.RBS_INSULATION_THICKNESS_FOR_PIPE, StorageType.Double, value); }
-        }
 
         public static PipeInsulation Create(Document document, ElementId pipeOrContentElementId, ElementId pipeInsulationTypeId, double Thickness)
         {

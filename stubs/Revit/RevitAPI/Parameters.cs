@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
         {
             if (spec == null) return StorageType.String;
             if (spec == SpecTypeId.String.Text) return StorageType.String;
-            if (spec == SpecTypeId.Int.Integer || spec == SpecTypeId.Boolean.YesNo) return StorageType.Integer;
+            if (spec == SpecTypeId.Int.Integer) return StorageType.Integer;
             return StorageType.Double;
         }
     }
@@ -37,16 +37,6 @@ namespace Autodesk.Revit.DB
     {
         public abstract string Name { get; }
         public abstract ForgeTypeId GetDataType();
-    }
-
-    public partial class InternalDefinition : Definition
-    {
-        private readonly string _name;
-        private readonly ForgeTypeId _spec;
-        internal InternalDefinition(string name, BuiltInParameter bip, ForgeTypeId spec) { _name = name; BuiltInParameter = bip; _spec = spec; }
-        public override string Name => _name;
-        public BuiltInParameter BuiltInParameter { get; }
-        public override ForgeTypeId GetDataType() => _spec ?? new ForgeTypeId();
     }
 
     public partial class Parameter
@@ -70,8 +60,6 @@ namespace Autodesk.Revit.DB
         private ParamData Data => _key != null && _elem.ParamsDict.TryGetValue(_key, out var d) ? d : _meta;
         private object Raw => _get != null ? _get() : Data.Value;
 
-        public Element Element => _elem;
-        public Definition Definition => new InternalDefinition(_meta.Name, _meta.Bip, _meta.Spec);
         public StorageType StorageType => _meta.Type;
         public bool IsReadOnly => _get != null ? _set == null : Data.ReadOnly;
         public bool HasValue => Raw != null;
@@ -84,7 +72,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double value) => SetRaw(StorageType.Double, value);
         public bool Set(int value) => SetRaw(StorageType.Integer, value);
         public bool Set(string value) => SetRaw(StorageType.String, value);
-        public bool Set(ElementId value) => SetRaw(StorageType.ElementId, value);
 
         private bool SetRaw(StorageType type, object value)
         {

@@ -15,26 +15,21 @@ namespace Autodesk.Revit.DB
         public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType) { Name = name; DataType = dataType; }
         public string Name { get; set; }
         public ForgeTypeId DataType { get; set; }
-        public Guid GUID { get; set; } = Guid.Empty;
         public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
-        public bool HideWhenNoValue { get; set; }
-        public string Description { get; set; } = "";
     }
 
     public partial class ExternalDefinition : Definition
     {
         private readonly string _name;
         private readonly ForgeTypeId _spec;
-        internal ExternalDefinition(DefinitionGroup group, string name, ForgeTypeId spec, Guid guid, bool visible, string description, bool userModifiable, bool hide)
+        internal ExternalDefinition(string name, ForgeTypeId spec, Guid guid, bool visible, string description, bool userModifiable, bool hide)
         {
-            OwnerGroup = group; _name = name; _spec = spec; GUID = guid; Visible = visible;
+            _name = name; _spec = spec; GUID = guid; Visible = visible;
             Description = description ?? ""; UserModifiable = userModifiable; HideWhenNoValue = hide;
         }
         public override string Name => _name;
         public override ForgeTypeId GetDataType() => _spec;
         public Guid GUID { get; }
-        public DefinitionGroup OwnerGroup { get; }
         public bool Visible { get; }
         public string Description { get; }
         public bool UserModifiable { get; }
@@ -52,15 +47,12 @@ namespace Autodesk.Revit.DB
         [IndexerName("ItemByName")]
         public Definition this[string name] => get_Item(name);
 
-        public int Size => Items.Count;
-        public bool Contains(Definition definition) => Items.Contains(definition);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
         {
             if (string.IsNullOrEmpty(options.Name) || get_Item(options.Name) != null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty or already used in the group.");
-            var guid = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
-            var d = new ExternalDefinition(_group, options.Name, options.DataType, guid, options.Visible, options.Description, options.UserModifiable, options.HideWhenNoValue);
+            var d = new ExternalDefinition(options.Name, options.DataType, Guid.NewGuid(), options.Visible, "", true, false);
             Items.Add(d);
             _group.File.Write();
             return d;
@@ -90,7 +82,6 @@ namespace Autodesk.Revit.DB
         [IndexerName("ItemByName")]
         public DefinitionGroup this[string name] => get_Item(name);
 
-        public int Size => Items.Count;
 
         public DefinitionGroup Create(string name)
         {
@@ -116,9 +107,8 @@ namespace Autodesk.Revit.DB
 
         private static readonly (string Word, ForgeTypeId Spec)[] Types =
         {
-            ("TEXT", SpecTypeId.String.Text), ("LENGTH", SpecTypeId.Length), ("AREA", SpecTypeId.Area), ("VOLUME", SpecTypeId.Volume),
-            ("ANGLE", SpecTypeId.Angle), ("NUMBER", SpecTypeId.Number), ("INTEGER", SpecTypeId.Int.Integer),
-            ("YESNO", SpecTypeId.Boolean.YesNo), ("PIPE_SIZE", SpecTypeId.PipeSize),
+            ("TEXT", SpecTypeId.String.Text), ("LENGTH", SpecTypeId.Length), ("VOLUME", SpecTypeId.Volume),
+            ("INTEGER", SpecTypeId.Int.Integer),
         };
 
         internal static ForgeTypeId SpecOf(string word) => Types.FirstOrDefault(t => t.Word == word).Spec ?? SpecTypeId.String.Text;
@@ -138,7 +128,7 @@ namespace Autodesk.Revit.DB
                 {
                     var g = f.Groups.Items.First(x => x.Number == int.Parse(c[5]));
                     string At(int i) => c.Length > i ? c[i] : "";
-                    g.Definitions.Items.Add(new ExternalDefinition(g, c[2], SpecOf(c[3]), Guid.Parse(c[1]),
+                    g.Definitions.Items.Add(new ExternalDefinition(c[2], SpecOf(c[3]), Guid.Parse(c[1]),
                         At(6) != "0", At(7), At(8) != "0", At(9) == "1"));
                 }
             }
@@ -171,14 +161,7 @@ namespace Autodesk.Revit.DB
 
     public partial class InstanceBinding : ElementBinding
     {
-        public InstanceBinding() : base(null) { }
         public InstanceBinding(CategorySet categorySet) : base(categorySet) { }
-    }
-
-    public partial class TypeBinding : ElementBinding
-    {
-        public TypeBinding() : base(null) { }
-        public TypeBinding(CategorySet categorySet) : base(categorySet) { }
     }
 
     /// <summary>Привязки параметров проекта (doc.ParameterBindings).</summary>
@@ -199,20 +182,7 @@ namespace Autodesk.Revit.DB
         internal List<Entry> Entries = new List<Entry>();
         internal BindingMap(Document doc) { _doc = doc; }
 
-        public int Size => Entries.Count;
         public bool Contains(Definition key) => Find(key) != null;
-
-        public Binding get_Item(Definition key)
-        {
-            var e = Find(key);
-            if (e == null) return null;
-            return e.Instance ? (Binding)new InstanceBinding(e.Categories.Copy()) : new TypeBinding(e.Categories.Copy());
-        }
-
-        [IndexerName("ItemByDefinition")]
-        public Binding this[Definition key] => get_Item(key);
-
-        public bool Insert(Definition key, Binding item) => Insert(key, item, GroupTypeId.Data);
 
         public bool Insert(Definition key, Binding item, ForgeTypeId parameterGroup)
         {
@@ -220,8 +190,6 @@ namespace Autodesk.Revit.DB
             Put(key, item, parameterGroup);
             return true;
         }
-
-        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, GroupTypeId.Data);
 
         public bool ReInsert(Definition key, Binding item, ForgeTypeId parameterGroup)
         {
@@ -272,7 +240,6 @@ namespace Autodesk.Revit.Creation
     {
         internal Application() { }
         public CategorySet NewCategorySet() => new CategorySet();
-        public InstanceBinding NewInstanceBinding() => new InstanceBinding();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
     }
 }

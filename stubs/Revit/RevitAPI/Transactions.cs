@@ -7,18 +7,13 @@ namespace Autodesk.Revit.DB
     public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
-        private string _name;
+        private readonly string _name;
         private Document.Snapshot _snap;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name) { _doc = document; _name = name; }
 
-        public string GetName() => _name;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool IsValidObject => true;
-
-        public TransactionStatus Start(string name) { _name = name; return Start(); }
 
         public TransactionStatus Start()
         {
@@ -60,18 +55,10 @@ namespace Autodesk.Revit.DB
     public partial class TransactionGroup : IDisposable
     {
         private readonly Document _doc;
-        private string _name;
         private Document.Snapshot _snap;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public TransactionGroup(Document document) : this(document, null) { }
-        public TransactionGroup(Document document, string name) { _doc = document; _name = name; }
-
-        public bool IsValidObject => true;
-        public bool HasStarted() => _status == TransactionStatus.Started;
-        public string GetName() => _name;
-
-        public TransactionStatus Start(string name) { _name = name; return Start(); }
+        public TransactionGroup(Document document, string name) { _doc = document; }
 
         public TransactionStatus Start()
         {

@@ -130,11 +130,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class ViewPlan : View
-    {
-        internal ViewPlan() { ViewTypeField = ViewType.FloorPlan; }
-    }
-
     public partial class ViewDrafting : View
     {
         internal ViewDrafting() { ViewTypeField = ViewType.DraftingView; }
@@ -216,7 +211,7 @@ namespace Autodesk.Revit.DB
             if (tb != null)
             {
                 tb.ActiveField = true;   // основная надпись на листе делает тип активным
-                var inst = FamilyInstance.Place(document, XYZ.Zero, tb, null, null, null, sheet.Id);
+                var inst = FamilyInstance.Place(document, XYZ.Zero, tb, null, null, sheet.Id);
                 foreach (var bip in new[] { BuiltInParameter.SHEET_WIDTH, BuiltInParameter.SHEET_HEIGHT })
                     if (tb.StoredValue(bip) is double v && inst.StoredValue(bip) == null)
                         inst.SetStoredValue(bip, StorageType.Double, v);
@@ -332,13 +327,6 @@ namespace Autodesk.Revit.DB
 
         internal ScheduleSheetInstance() { Bic = BuiltInCategory.OST_ScheduleGraphics; }
 
-
-        /// <summary>Левый верхний угол таблицы на листе.</summary>
-        public XYZ Point
-        {
-            get => PointField;
-            set { Doc.EnsureModifiable(); PointField = value; }
-        }
 
         internal override BoundingBoxXYZ ComputeBox()
         {

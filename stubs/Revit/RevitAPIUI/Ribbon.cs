@@ -27,20 +27,12 @@ namespace Autodesk.Revit.UI
 
     public partial class RibbonPanel
     {
-        private readonly List<RibbonItem> _items = new List<RibbonItem>();
-
         internal RibbonPanel(string name) { Name = name; }
 
         public string Name { get; }
 
-        public RibbonItem AddItem(RibbonItemData itemData)
-        {
-            RibbonItem item = itemData is PushButtonData pd ? new PushButton(pd) : (RibbonItem)new SplitButton((SplitButtonData)itemData);
-            _items.Add(item);
-            return item;
-        }
-
-        public IList<RibbonItem> GetItems() => _items;
+        public RibbonItem AddItem(RibbonItemData itemData) =>
+            itemData is PushButtonData pd ? new PushButton(pd) : (RibbonItem)new SplitButton((SplitButtonData)itemData);
     }
 
     public abstract partial class RibbonItemData
@@ -84,44 +76,19 @@ namespace Autodesk.Revit.UI
 
     public abstract partial class RibbonButton : RibbonItem
     {
-        protected RibbonButton(ButtonData data) : base(data)
-        {
-            ItemText = data.Text;
-            Image = data.Image;
-            LargeImage = data.LargeImage;
-        }
-        public string ItemText { get; set; }
-        public ImageSource Image { get; set; }
+        protected RibbonButton(ButtonData data) : base(data) { LargeImage = data.LargeImage; }
         public ImageSource LargeImage { get; set; }
     }
 
     public partial class PushButton : RibbonButton
     {
-        internal PushButton(PushButtonData data) : base(data)
-        {
-            AssemblyName = data.AssemblyName;
-            ClassName = data.ClassName;
-            AvailabilityClassName = data.AvailabilityClassName;
-        }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
-        public string AvailabilityClassName { get; set; }
+        internal PushButton(PushButtonData data) : base(data) { }
     }
 
-    /// <summary>Хранит добавленные в него кнопки.</summary>
     public partial class SplitButton : RibbonButton
     {
-        private readonly List<PushButton> _buttons = new List<PushButton>();
-
         internal SplitButton(SplitButtonData data) : base(data) { }
 
-        public PushButton AddPushButton(PushButtonData buttonData)
-        {
-            var b = new PushButton(buttonData);
-            _buttons.Add(b);
-            return b;
-        }
-
-        public IList<PushButton> GetItems() => _buttons;
+        public PushButton AddPushButton(PushButtonData buttonData) => new PushButton(buttonData);
     }
 }
