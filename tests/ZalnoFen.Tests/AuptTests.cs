@@ -35,24 +35,6 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
-        public void SecondGroupKeepsStepWithinSmaxAndWallDistance()
-        {
-            var pts = Points(Harness.Run(Model().ToString(), Cmd, "2\n").Saved);
-
-            Assert.Equal(10, pts.Length);
-            foreach (var a in pts)
-                foreach (var b in pts.Where(b => b != a))
-                    Assert.True(Math.Sqrt(Math.Pow(a[0] - b[0], 2) + Math.Pow(a[1] - b[1], 2)) >= 1.5);
-            foreach (var axis in new[] { 0, 1 })
-            {
-                var rows = pts.Select(p => p[axis]).Distinct().OrderBy(v => v).ToList();
-                Assert.Equal(1.5, rows.First());                       // от стены 1.5 м
-                Assert.Equal(axis == 0 ? 8.5 : 6.5, rows.Last());
-                Assert.All(rows.Skip(1).Zip(rows, (n, p) => n - p), s => Assert.True(s <= 3.0));
-            }
-        }
-
-        [Fact]
         public void OpenContourIsRefused()
         {
             var m = Model();

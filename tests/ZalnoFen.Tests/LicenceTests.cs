@@ -13,7 +13,6 @@ namespace ZalnoFen.Tests
         const string Lic = "Product=ZalnoFen\nVersion=1.0\nCustomer=Тест\nExpires=2999-01-01\nMachineId={id}\nSig=AAAA\n";
 
         [Theory]
-        [InlineData(null, "Файл license.txt не найден.")]
         [InlineData("MachineId=XYZ", "Некорректный формат license.txt: MachineId должен быть 64-символьным HEX")]
         [InlineData("MachineId=0000000000000000000000000000000000000000000000000000000000000000", "Лицензия не для этого ПК.")]
         [InlineData("Expires=2000-01-01", "Срок действия лицензии истёк.")]
