@@ -458,7 +458,8 @@ namespace ZalnoFen
         {
             var shifts = new List<XYZ>();
             double[] steps = { 1d, 1.5, 2d, 2.5, 3d, 3.5 };
-            foreach (double k in steps)
+            double unit = TAG_SPACING / Math.Sqrt(OFFSET_X * OFFSET_X + OFFSET_Y * OFFSET_Y); // виток не ближе TAG_SPACING
+            foreach (double k in steps.Select(s => s * unit))
             {
                 shifts.Add(right.Multiply(OFFSET_X * k) + up.Multiply(OFFSET_Y * k));
                 shifts.Add(right.Multiply(-OFFSET_X * k) + up.Multiply(OFFSET_Y * k));

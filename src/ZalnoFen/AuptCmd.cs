@@ -190,7 +190,7 @@ namespace ZalnoFen
             foreach (var r in rooms)
             {
                 if (!(doc.GetElement(r.LevelId) is Level lev)) continue;
-                XYZ q = new XYZ(anyPointXY.X, anyPointXY.Y, lev.Elevation + 0.10);
+                XYZ q = new XYZ(anyPointXY.X, anyPointXY.Y, anyPointXY.Z + 0.10);
                 try { if (r.IsPointInRoom(q)) return r; }
                 catch { }
             }

@@ -122,6 +122,7 @@ namespace ZalnoFen
                         catch (Exception ex)
                         {
                             MessageBox.Show($"Ошибка при вставке вида {v3D.Name}: {ex.Message}", "ZalnoFen");
+                            doc.Delete(vs.Id);
                         }
                     }
 

@@ -111,7 +111,7 @@ namespace ZalnoFen
             if (elems.TryGetValue(mhName, out int u1)) seq.Add(Tuple.Create(mhName, u1));
 
             foreach (var ks in new[] { "КС20.9", "КС20.6", "КС15.9", "КС15.6", "КС10.9", "КС10.6" })
-                if (elems.TryGetValue(ks, out int c0)) seq.Add(Tuple.Create(ks, c0));
+                if (elems.TryGetValue(ks, out int c0) && (ks != "КС10.9" || res.MhDia == 1000)) seq.Add(Tuple.Create(ks, c0));
 
             if (elems.TryGetValue("ПП 15-1", out int ppun)) seq.Add(Tuple.Create("ПП 15-1", ppun));
             else if (elems.TryGetValue("ПП 20-1", out int ppu2)) seq.Add(Tuple.Create("ПП 20-1", ppu2));
@@ -345,6 +345,8 @@ namespace ZalnoFen
                 Controls.Add(lbl1); Controls.Add(_levelBox); Controls.Add(lblS); Controls.Add(_seisBox);
 
                 var bold = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold);
+                var formFont = Font;
+                Disposed += (s, e) => { bold.Dispose(); formFont.Dispose(); };
                 Action<string, int, int> hdr = (txt, x, w) =>
                     Controls.Add(new Label { Text = txt, Left = x, Top = 50, Width = w, Font = bold });
                 hdr("DN", 20, 80);

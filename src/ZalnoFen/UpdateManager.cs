@@ -64,6 +64,7 @@ namespace ZalnoFen
                 if (remoteVer > local)
                 {
                     Directory.CreateDirectory(StageDir);
+                    File.Delete(PendingFlag); // прежнее скачанное заменяется новым: без проверки sha256 не ставится
                     string newMod = Path.Combine(StageDir, "ZalnoFen.dll");
                     string newCore = Path.Combine(StageDir, "VK_Core.dll");
 

@@ -252,6 +252,7 @@ namespace ZalnoFen
 
         private static TextNote CreateHeaderText(Document doc, View view, string text, XYZ center)
         {
+            if (string.IsNullOrEmpty(text)) return null; // пустая ячейка: TextNote.Create не принимает пустой текст
             var type = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().FirstOrDefault()
                       ?? throw new InvalidOperationException("Нет типов текста (TextNoteType).");
             var opts = new TextNoteOptions(type.Id)

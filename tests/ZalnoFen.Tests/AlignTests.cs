@@ -30,6 +30,19 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
+        public void TargetBeyondShortBaseOfSameNetworkMovesAcrossOnly()
+        {
+            var m = Harness.Model("align.xml");
+            El(m, "1").SetAttributeValue("curve", "3,0,0 10,0,0");   // опорная короче: целевая левее её начала
+            m.Root.Add(new XElement("Connection", new XAttribute("a", "1:0"), new XAttribute("b", "4:1")));
+
+            var (_, saved) = Harness.Run(m.ToString(), "ZalnoFen.AlignMepCurvesCommand", "1\n2\n");
+
+            Assert.Equal("0,0,0 4.8,0,0", (string)El(saved, "2").Attribute("curve"));
+            Assert.Equal("3,0,0 10,0,0", (string)El(saved, "1").Attribute("curve"));
+        }
+
+        [Fact]
         public void CancelledPickReturnsCancelled()
         {
             var (output, saved) = Harness.Run(Model(), "ZalnoFen.AlignMepCurvesCommand", "1\n\n");

@@ -41,6 +41,19 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
+        public void AccessoryCloseToTaggedOneIsTaggedFurtherOut()
+        {
+            var m = Model();
+            m.Root.Add(new XElement("Element", new XAttribute("id", "34"), new XAttribute("class", "FamilyInstance"),
+                new XAttribute("typeId", "8"), new XAttribute("point", "3.2,0,2.5")));   // второй кран в 150 мм над первым
+
+            var (output, saved) = Harness.Run(m.ToString(), Cmd, AllFour);
+
+            Assert.Contains("Размещено марок: 7\nПропущено: 0", output);
+            Assert.Contains("34", Tags(saved).Select(t => (string)t.Attribute("tagged")));
+        }
+
+        [Fact]
         public void SecondRunSkipsTaggedBranchesAccessoryAndRevision()
         {
             var first = Harness.Run(Model().ToString(), Cmd, AllFour).Saved;

@@ -31,6 +31,18 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
+        public void ViewAlreadyOnSheetLeavesNoEmptySheet()
+        {
+            var first = Harness.Run(Model().ToString(), Cmd, "#1=1\nclick #2\n").Saved;
+
+            var (output, saved) = Harness.Run(first.ToString(), Cmd, "#1=1\nclick #2\n");
+
+            Assert.Contains("[MessageBox] Ошибка при вставке вида 3D В1:", output);
+            Assert.Single(Of(saved, "ViewSheet"));
+            Assert.Single(Of(saved, "FamilyInstance"));
+        }
+
+        [Fact]
         public void NoTitleBlocksIsReported()
         {
             var m = Model();

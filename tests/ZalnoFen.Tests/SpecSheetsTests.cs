@@ -58,6 +58,18 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
+        public void VariantSystemScheduleOnlyOnItsOwnSheet()
+        {
+            var m = Model();
+            m.Root.Add(new XElement("Element", new XAttribute("id", "13"), new XAttribute("class", "ViewSchedule"),
+                new XAttribute("name", "В1о Арматура"), new XAttribute("rows", "3")));
+
+            var (_, saved) = Harness.Run(m.ToString(), Cmd, "");
+
+            Assert.Equal(new[] { "11:2:260", "10:4:260", "12:2:260", "13:2:260" }, Placed(saved));
+        }
+
+        [Fact]
         public void MissingTitleBlockIsReported()
         {
             var m = Model();

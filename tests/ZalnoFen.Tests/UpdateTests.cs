@@ -128,6 +128,10 @@ namespace ZalnoFen.Tests
             Assert.False(File.Exists(Flag));
             Assert.False(File.Exists(Cmd));
             Assert.Contains("ZalnoFen.dll sha256 mismatch", _log.ToString());
+
+            File.WriteAllText(Flag, "0.1"); File.WriteAllText(Cmd, "@echo off");   // от прежнего обновления
+            Assert.Equal("", Checks());
+            Assert.False(File.Exists(Flag));   // непроверенные файлы не ставятся при закрытии
         }
 
         [Fact]

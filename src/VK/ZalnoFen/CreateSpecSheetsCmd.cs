@@ -289,7 +289,7 @@ namespace ZalnoFen
             {
                 var rawName = v.Name ?? "";
                 var nameNorm = NormalizeSys(rawName);
-                if (!nameNorm.Contains(sysNorm)) continue;
+                if (!nameNorm.Contains(sysNorm) || nameNorm.Contains(sysNorm + "o")) continue;
 
                 var low = rawName.ToLowerInvariant();
                 for (int pos=1; pos<=7; pos++)

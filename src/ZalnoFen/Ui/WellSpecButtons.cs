@@ -73,7 +73,7 @@ namespace ZalnoFen.Ui
 
             form.FormClosed += (_, _) =>
             {
-                if (_events.ContainsKey(form.Handle)) _events.Remove(form.Handle);
+                if (_events.TryGetValue(form.Handle, out var b)) { b.SetupEvent.Dispose(); b.RefreshEvent.Dispose(); _events.Remove(form.Handle); }
             };
         }
 

@@ -141,6 +141,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view that can hold text notes.");
             if (!(document.GetElement(options.TypeId) is TextNoteType))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a text note type.");
+            if (string.IsNullOrEmpty(text))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The text is empty.");
             document.EnsureModifiable();
             return document.AddNew(new TextNote
             {

@@ -104,7 +104,7 @@ namespace ZalnoFen {
             string ppMh = WaterWellSolver.SETS[res.MhDia].PN.Item1;
             if (e.TryGetValue(ppMh, out n)) seq.Add(Tuple.Create(ppMh, n));
             foreach (string nm in new string[] { "КС20.9", "КС20.6", "КС15.9", "КС15.6", "КС10.9", "КС10.6" })
-                if (e.TryGetValue(nm, out n)) seq.Add(Tuple.Create(nm, n));
+                if (e.TryGetValue(nm, out n) && (nm != "КС10.9" || res.MhDia == 1000)) seq.Add(Tuple.Create(nm, n));
             if (e.TryGetValue("ПП 15-1", out n)) seq.Add(Tuple.Create("ПП 15-1", n));
             else if (e.TryGetValue("ПП 20-1", out n)) seq.Add(Tuple.Create("ПП 20-1", n));
             else {
@@ -318,6 +318,8 @@ namespace ZalnoFen {
                 Controls.Add(l1); Controls.Add(_levelBox); Controls.Add(l2); Controls.Add(_seisBox);
 
                 Font bold = new Font(Font, FontStyle.Bold);
+                Font formFont = Font;
+                Disposed += (s, e) => { bold.Dispose(); formFont.Dispose(); };
                 Action<string, int, int> hdr = (txt, x, w) => Controls.Add(new Label() { Text = txt, Left = x, Top = 50, Width = w, Font = bold });
                 hdr("DN", 20, 80);
                 hdr("D трубы (групп.)", 110, 120);

@@ -51,14 +51,14 @@ namespace ZalnoFen
                 }
 
                 var targetOrigin = targetConn.Origin;
-                var projPoint = baseLine.Project(targetOrigin).XYZPoint;
+                var projPoint = Line.CreateUnbound(baseLine.GetEndPoint(0), baseLine.GetEndPoint(1) - baseLine.GetEndPoint(0)).Project(targetOrigin).XYZPoint;
                 var delta = projPoint - targetOrigin;
 
                 if (delta.GetLength() <= eps)
                     return Result.Succeeded;
 
                 // Все элементы, подключённые к целевой цепочке
-                var connected = GetConnectedChain(targetEl);
+                var connected = GetConnectedChain(targetEl, baseEl.Id);
 
                 using (var t = new Transaction(doc, "Выровнять трубу с подключёнными элементами"))
                 {
@@ -135,11 +135,11 @@ namespace ZalnoFen
         }
 
         /// <summary>
-        /// Обходит всю подключённую цепочку элементов, начиная со start.
+        /// Обходит всю подключённую цепочку элементов, начиная со start; через опорную трубу stopId не проходит.
         /// </summary>
-        private static IList<Element> GetConnectedChain(Element start)
+        private static IList<Element> GetConnectedChain(Element start, ElementId stopId)
         {
-            var seen = new HashSet<ElementId>();
+            var seen = new HashSet<ElementId> { stopId };
             var stack = new Stack<Element>();
             var result = new List<Element>();
 
