@@ -58,6 +58,17 @@ namespace ZalnoFen.Tests
         }
 
         [Fact]
+        public void WellOnLevelChosenByName()
+        {
+            var m = Harness.Model("nvk_wells.xml");
+            m.Root.AddFirst(XElement.Parse("<Element id=\"5\" class=\"Level\" name=\"Этаж 2\"><Param bip=\"LEVEL_ELEV\" type=\"Double\" value=\"10\"/></Element>"));
+
+            var (_, saved) = Harness.Run(m.ToString(), "ZalnoFen.NvkWaterCmd", "#2=Этаж 2\n#11=110\n#13=2510\nclick #101\n");
+
+            Assert.Equal(3048, Z(One(saved, "11")));
+        }
+
+        [Fact]
         public void MissingTypeIsReportedWithSimilarNames()
         {
             var (output, saved) = Harness.Run(Model().Replace("name=\"КО\"", "name=\"КО-6\""), "ZalnoFen.NvkWaterCmd",

@@ -309,7 +309,7 @@ namespace ZalnoFen {
 
             private void BuildUi() {
                 Label l1 = new Label() { Text = "Уровень:", Left = 20, Top = 15, Width = 60 };
-                _levelBox = new ComboBox() { Left = 80, Top = 12, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+                _levelBox = new ComboBox() { Left = 80, Top = 12, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name" };
                 foreach (Level lv in new FilteredElementCollector(_doc).OfClass(typeof(Level)).Cast<Level>())
                     _levelBox.Items.Add(lv);
                 if (_levelBox.Items.Count > 0) _levelBox.SelectedIndex = 0;
