@@ -17,7 +17,7 @@ namespace ZalnoFen
     [Transaction(TransactionMode.Manual)]
     public class NvkSewerCmd : IExternalCommand
     {
-        private const double FT_PER_MM = 0.0032808398950131233;
+        private const double FT_PER_MM = 1.0 / 304.8;
         private const int ROWS = 15;
         private const bool MOVE_TO_LEFT = true;
 
@@ -108,24 +108,24 @@ namespace ZalnoFen
             var seq = new List<Tuple<string, int>>();
             var elems = res.Elems;
             var mhName = WaterWellSolver.SETS[res.MhDia].PN.Item1;
-            if (elems.TryGetValue(mhName, out int u1)) seq.Add(Tuple.Create(mhName, u1));
+            if (elems.TryGetValue(mhName, out int pnCount)) seq.Add(Tuple.Create(mhName, pnCount));
 
             foreach (var ks in new[] { "КС20.9", "КС20.6", "КС15.9", "КС15.6", "КС10.9", "КС10.6" })
-                if (elems.TryGetValue(ks, out int c0) && (ks != "КС10.9" || res.MhDia == 1000)) seq.Add(Tuple.Create(ks, c0));
+                if (elems.TryGetValue(ks, out int count) && (ks != "КС10.9" || res.MhDia == 1000)) seq.Add(Tuple.Create(ks, count));
 
-            if (elems.TryGetValue("ПП 15-1", out int ppun)) seq.Add(Tuple.Create("ПП 15-1", ppun));
-            else if (elems.TryGetValue("ПП 20-1", out int ppu2)) seq.Add(Tuple.Create("ПП 20-1", ppu2));
+            if (elems.TryGetValue("ПП 15-1", out int pp15Count)) seq.Add(Tuple.Create("ПП 15-1", pp15Count));
+            else if (elems.TryGetValue("ПП 20-1", out int pp20Count)) seq.Add(Tuple.Create("ПП 20-1", pp20Count));
             else
             {
                 var ppName = WaterWellSolver.SETS[res.MhDia].PP.Item1;
-                if (elems.TryGetValue(ppName, out int ppsc)) seq.Add(Tuple.Create(ppName, ppsc));
+                if (elems.TryGetValue(ppName, out int ppCount)) seq.Add(Tuple.Create(ppName, ppCount));
             }
 
             foreach (var step in new[] { "КС10.3", "КС10.9", "КС7.9", "КС7.3", "ПО", "КО" })
-                if (elems.TryGetValue(step, out int c1)) seq.Add(Tuple.Create(step, c1));
+                if (elems.TryGetValue(step, out int count)) seq.Add(Tuple.Create(step, count));
 
             foreach (var lid in new[] { "Люк Т", "Люк Л", "Люк ПТМ", "Люк" })
-                if (elems.TryGetValue(lid, out int cq)) seq.Add(Tuple.Create(lid, cq));
+                if (elems.TryGetValue(lid, out int count)) seq.Add(Tuple.Create(lid, count));
 
             return seq;
         }
@@ -149,22 +149,22 @@ namespace ZalnoFen
             int seismicity, string wellMark, Dictionary<string, FamilySymbol> symbolByName, int? positionIndex)
         {
             double curZmm = 0.0;
-            FamilyInstance inst1 = null;
-            FamilyInstance instPP = null;
-            int hTotalMm = 0, hWorkPlaced = 0, hNoWorkPlaced = 0;
+            FamilyInstance pnInst = null;
+            FamilyInstance ppInst = null;
+            int hTotalMm = 0, hWorkPlaced = 0, hNeckPlaced = 0;
             var elementH = WaterWellSolver.ELEMENT_H_MM;
-            var ctUFam = new HashSet<string> { "КС10.6", "КС15.6", "КС20.6", "КС10.9", "КС15.9", "КС20.9" };
-            var wsFam = new HashSet<string> { "ПП10", "ПП15", "ПП20", "ПП 15-1", "ПП 20-1", "КС10.3", "КС7.3", "КС7.9", "КО", "ПО", "Люк", "Люк Т", "Люк Л", "Люк ПТМ" };
-            var lotkFam = new HashSet<string> { "КС10.3", "КС10.9", "КС7.9", "КС7.3", "ПО", "КО", "Люк", "Люк Т", "Люк Л", "Люк ПТМ" };
-            var ctRingFam = new HashSet<string> { "ПН10", "ПН15", "ПН20", "КС20.9", "КС20.6", "КС15.9", "КС15.6", "КС10.9", "КС10.6" };
+            var workingNames = new HashSet<string> { "КС10.6", "КС15.6", "КС20.6", "КС10.9", "КС15.9", "КС20.9" };
+            var neckNames = new HashSet<string> { "ПП10", "ПП15", "ПП20", "ПП 15-1", "ПП 20-1", "КС10.3", "КС7.3", "КС7.9", "КО", "ПО", "Люк", "Люк Т", "Люк Л", "Люк ПТМ" };
+            var aboveNames = new HashSet<string> { "КС10.3", "КС10.9", "КС7.9", "КС7.3", "ПО", "КО", "Люк", "Люк Т", "Люк Л", "Люк ПТМ" };
+            var belowNames = new HashSet<string> { "ПН10", "ПН15", "ПН20", "КС20.9", "КС20.6", "КС15.9", "КС15.6", "КС10.9", "КС10.6" };
 
-            var lotokMoveIds = new List<ElementId>();
-            var ctRingIdsPreTrig = new List<ElementId>();
-            bool lotokStarted = false;
+            var aboveIds = new List<ElementId>();
+            var belowIds = new List<ElementId>();
+            bool neckPassed = false;
 
             string ppName = WaterWellSolver.SETS[res.MhDia].PP.Item1;
-            bool ppRoundRequested = res.Neck1000 && (res.MhDia == 1500 || res.MhDia == 2000);
-            if (ppRoundRequested)
+            bool isNeckConverter = res.Neck1000 && (res.MhDia == 1500 || res.MhDia == 2000);
+            if (isNeckConverter)
                 ppName = res.MhDia == 1500 ? "ПП 15-1" : "ПП 20-1";
 
             foreach (var step in BuildSequence(res))
@@ -176,7 +176,7 @@ namespace ZalnoFen
                 int singleH = elementH.ContainsKey(fam) ? elementH[fam] : 0;
                 for (int i = 0; i < count; i++)
                 {
-                    if (lotokStarted)
+                    if (neckPassed)
                     {
                         if (res.MhDia == 1000 && (fam == "КС10.3" || fam == "КС10.9")) continue;
                         if (!res.Neck1000 && (fam == "КС10.3" || fam == "КС10.9")) continue;
@@ -184,24 +184,24 @@ namespace ZalnoFen
                     }
                     var ins = PlaceOne(doc, fs, basePt, level, curZmm);
                     hTotalMm += singleH;
-                    if (ctUFam.Contains(fam)) hWorkPlaced += singleH;
-                    else if (wsFam.Contains(fam)) hNoWorkPlaced += singleH;
+                    if (workingNames.Contains(fam)) hWorkPlaced += singleH;
+                    else if (neckNames.Contains(fam)) hNeckPlaced += singleH;
 
-                    if (fam.StartsWith("ПН")) inst1 = ins;
+                    if (fam.StartsWith("ПН")) pnInst = ins;
 
-                    bool isCtRound = (fam == ppName)
-                        && (!ppRoundRequested || fam == "ПП 15-1" || fam == "ПП 20-1");
-                    if (isCtRound && !lotokStarted)
+                    bool isNeckSlab = (fam == ppName)
+                        && (!isNeckConverter || fam == "ПП 15-1" || fam == "ПП 20-1");
+                    if (isNeckSlab && !neckPassed)
                     {
-                        instPP = ins;
-                        lotokStarted = true;
+                        ppInst = ins;
+                        neckPassed = true;
                     }
 
-                    if (lotokStarted && lotkFam.Contains(fam))
-                        lotokMoveIds.Add(ins.Id);
+                    if (neckPassed && aboveNames.Contains(fam))
+                        aboveIds.Add(ins.Id);
 
-                    if (!lotokStarted && ctRingFam.Contains(fam))
-                        ctRingIdsPreTrig.Add(ins.Id);
+                    if (!neckPassed && belowNames.Contains(fam))
+                        belowIds.Add(ins.Id);
 
                     curZmm += singleH;
                 }
@@ -210,22 +210,22 @@ namespace ZalnoFen
             bool didCenter = false;
             try
             {
-                if (instPP != null && lotokMoveIds.Count > 0)
+                if (ppInst != null && aboveIds.Count > 0)
                 {
-                    var ctAnchor = BestConnector(instPP, preferTop: true);
-                    var firstLotok = doc.GetElement(lotokMoveIds[0]) as FamilyInstance;
-                    XYZ lkAnchor = null;
-                    if (firstLotok != null)
-                        lkAnchor = BestConnector(firstLotok, preferTop: false, targetZ: ctAnchor != null ? (double?)ctAnchor.Z : null)
-                                   ?? BestConnector(firstLotok, preferTop: true);
-                    if (ctAnchor != null && lkAnchor != null)
+                    var ppTop = BestConnector(ppInst, preferTop: true);
+                    var firstAbove = doc.GetElement(aboveIds[0]) as FamilyInstance;
+                    XYZ aboveLower = null;
+                    if (firstAbove != null)
+                        aboveLower = BestConnector(firstAbove, preferTop: false, targetZ: ppTop != null ? (double?)ppTop.Z : null)
+                                   ?? BestConnector(firstAbove, preferTop: true);
+                    if (ppTop != null && aboveLower != null)
                     {
-                        double dx = ctAnchor.X - lkAnchor.X;
-                        double dy = ctAnchor.Y - lkAnchor.Y;
+                        double dx = ppTop.X - aboveLower.X;
+                        double dy = ppTop.Y - aboveLower.Y;
                         if (Math.Abs(dx) > 1e-9 || Math.Abs(dy) > 1e-9)
                         {
                             var delta = new XYZ(dx, dy, 0.0);
-                            ElementTransformUtils.MoveElements(doc, lotokMoveIds, delta);
+                            ElementTransformUtils.MoveElements(doc, aboveIds, delta);
                         }
                         didCenter = true;
                     }
@@ -235,38 +235,38 @@ namespace ZalnoFen
 
             if (!didCenter)
             {
-                bool hasLotok = res.Elems.ContainsKey("КС7.3") || res.Elems.ContainsKey("КС7.9");
-                bool hasCt = res.Elems.ContainsKey("КС10.3") || res.Elems.ContainsKey("КС10.9") || res.Neck1000;
-                double kzOffset = 0.0;
-                if (hasLotok && EDGE2AXIS_700.TryGetValue(res.MhDia, out var o1)) kzOffset = o1;
-                else if (hasCt && EDGE2AXIS_1000.TryGetValue(res.MhDia, out var o2)) kzOffset = o2;
+                bool neckIsKcBelow = res.Elems.ContainsKey("КС7.3") || res.Elems.ContainsKey("КС7.9");
+                bool neckIs1000 = res.Elems.ContainsKey("КС10.3") || res.Elems.ContainsKey("КС10.9") || res.Neck1000;
+                double edgeToAxis = 0.0;
+                if (neckIsKcBelow && EDGE2AXIS_700.TryGetValue(res.MhDia, out var ax700)) edgeToAxis = ax700;
+                else if (neckIs1000 && EDGE2AXIS_1000.TryGetValue(res.MhDia, out var ax1000)) edgeToAxis = ax1000;
 
-                double bottomSpigotX = 0.0;
-                if (instPP != null)
+                double ppHalfWidth = 0.0;
+                if (ppInst != null)
                 {
-                    var bb = instPP.get_BoundingBox(null);
-                    if (bb != null) bottomSpigotX = 0.5 * Math.Abs(bb.Max.X - bb.Min.X) / FT_PER_MM;
+                    var bb = ppInst.get_BoundingBox(null);
+                    if (bb != null) ppHalfWidth = 0.5 * Math.Abs(bb.Max.X - bb.Min.X) / FT_PER_MM;
                 }
-                double moveMm = (kzOffset > 0.0 && bottomSpigotX > 0.0)
-                    ? Math.Max(0.0, bottomSpigotX - kzOffset) : 0.0;
+                double moveMm = (edgeToAxis > 0.0 && ppHalfWidth > 0.0)
+                    ? Math.Max(0.0, ppHalfWidth - edgeToAxis) : 0.0;
 
-                if (lotokMoveIds.Count > 0 && Math.Abs(moveMm) > 1e-6)
+                if (aboveIds.Count > 0 && Math.Abs(moveMm) > 1e-6)
                 {
                     double signedMove = MOVE_TO_LEFT ? -moveMm : moveMm;
                     var delta = new XYZ(signedMove * FT_PER_MM, 0.0, 0.0);
-                    ElementTransformUtils.MoveElements(doc, lotokMoveIds, delta);
+                    ElementTransformUtils.MoveElements(doc, aboveIds, delta);
                 }
             }
 
-            if (inst1 != null)
+            if (pnInst != null)
             {
-                SetParam(inst1, "Полная глубина колодца по профилю", RoundTo10(hTotalMm + res.HBench) * FT_PER_MM);
-                SetParam(inst1, "Высота_рабочей_части", RoundTo10(hWorkPlaced));
-                SetParam(inst1, "Горловина", RoundTo10(hNoWorkPlaced));
-                if (!string.IsNullOrEmpty(wellMark)) SetParam(inst1, "Марка колодца", wellMark);
-                if (seismicity > 0) SetParam(inst1, "Сейсмичность", seismicity);
-                SetParam(inst1, "Глубина лотка", (res.Dn + 100) * FT_PER_MM);
-                if (positionIndex.HasValue) SetParam(inst1, "ADSK_Позиция_Комплект", positionIndex.Value);
+                SetParam(pnInst, "Полная глубина колодца по профилю", RoundTo10(hTotalMm + res.HBench) * FT_PER_MM);
+                SetParam(pnInst, "Высота_рабочей_части", RoundTo10(hWorkPlaced));
+                SetParam(pnInst, "Горловина", RoundTo10(hNeckPlaced));
+                if (!string.IsNullOrEmpty(wellMark)) SetParam(pnInst, "Марка колодца", wellMark);
+                if (seismicity > 0) SetParam(pnInst, "Сейсмичность", seismicity);
+                SetParam(pnInst, "Глубина лотка", (res.Dn + 100) * FT_PER_MM);
+                if (positionIndex.HasValue) SetParam(pnInst, "ADSK_Позиция_Комплект", positionIndex.Value);
             }
         }
 
@@ -436,7 +436,7 @@ namespace ZalnoFen
                     if (v == "ПТМ") return "Люк ПТМ";
                     return "Люк";
                 }
-                    public string GetMark() => _mark.Text ?? "";
+                public string GetMark() => _mark.Text ?? "";
                 public bool GetNeck1000() => _neck.Checked;
             }
         }

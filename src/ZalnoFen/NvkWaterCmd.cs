@@ -222,17 +222,17 @@ namespace ZalnoFen {
 
             if (!offsetApplied) {
                 bool neckIsKcBelow = res.Elems.ContainsKey("КС7.3") || res.Elems.ContainsKey("КС7.9");
-                bool isNeckConverter2 = res.Elems.ContainsKey("КС10.3") || res.Elems.ContainsKey("КС10.9") || res.Neck1000;
-                double e2 = 0.0, ax;
-                if (neckIsKcBelow && EDGE2AXIS_700.TryGetValue(res.MhDia, out ax)) e2 = ax;
-                else if (isNeckConverter2 && EDGE2AXIS_1000.TryGetValue(res.MhDia, out ax)) e2 = ax;
+                bool neckIs1000 = res.Elems.ContainsKey("КС10.3") || res.Elems.ContainsKey("КС10.9") || res.Neck1000;
+                double edgeToAxis = 0.0, ax;
+                if (neckIsKcBelow && EDGE2AXIS_700.TryGetValue(res.MhDia, out ax)) edgeToAxis = ax;
+                else if (neckIs1000 && EDGE2AXIS_1000.TryGetValue(res.MhDia, out ax)) edgeToAxis = ax;
 
-                double r2 = 0.0;
+                double ppHalfWidth = 0.0;
                 if (ppInst != null) {
                     BoundingBoxXYZ ppBB = ppInst.get_BoundingBox(null);
-                    if (ppBB != null) r2 = 0.5 * Math.Abs(ppBB.Max.X - ppBB.Min.X) / FT_PER_MM;
+                    if (ppBB != null) ppHalfWidth = 0.5 * Math.Abs(ppBB.Max.X - ppBB.Min.X) / FT_PER_MM;
                 }
-                double d = (e2 > 0 && r2 > 0) ? Math.Max(0, r2 - e2) : 0;
+                double d = (edgeToAxis > 0 && ppHalfWidth > 0) ? Math.Max(0, ppHalfWidth - edgeToAxis) : 0;
                 if (aboveIds.Count > 0 && Math.Abs(d) > 1e-6) {
                     double sign = -1.0;
                     XYZ off = new XYZ(sign * d * FT_PER_MM, 0, 0);
@@ -326,7 +326,7 @@ namespace ZalnoFen {
                 hdr("Hобщ, мм", 240, 100);
                 hdr("Dкол, мм (опц.)", 350, 140);
                 hdr("Люк", 500, 60);
-                hdr("Горл." + "1000", 570, 80);
+                hdr("Горл.1000", 570, 80);
 
                 int y = 75;
                 for (int i = 0; i < ROWS; i++) {
