@@ -1,6 +1,4 @@
 #pragma warning disable CS8632
-#pragma warning disable CS8602
-#pragma warning disable CS4014
 
 using System;
 using System.Collections.Generic;
@@ -86,19 +84,19 @@ namespace ZalnoFen
                 .Cast<FamilySymbol>().FirstOrDefault();
             if (symbol == null) { TaskDialog.Show("АУПТ", "Нет семейств спринклеров."); return Result.Cancelled; }
 
-            double Smax_ft = ChooseGroupSmax();
-            if (Smax_ft <= 0) return Result.Cancelled;
+            double Smax_m = ChooseGroupSmax();
+            if (Smax_m <= 0) return Result.Cancelled;
 
-            double Smax_m = M(Smax_ft);
-            double Smin_m = M(S_MIN_M);
-            double Edge_m_internal = M(EDGE_M);
+            double Smax_ft = M(Smax_m);
+            double Smin_ft = M(S_MIN_M);
+            double Edge_ft = M(EDGE_M);
 
-            // ---- НОВОЕ: квадратная экстремальная раскладка ----
+            // ---- квадратная экстремальная раскладка ----
             double uMin = poly.Min(p => p.U), uMax = poly.Max(p => p.U);
             double vMin = poly.Min(p => p.V), vMax = poly.Max(p => p.V);
 
             // 1) Выбираем ОБЩИЙ Y для всех строк (от низа контура с учётом края)
-            var rowsY = PackFixedEdge(vMin, vMax, Smin_m, Smax_m, Edge_m_internal, 'H')
+            var rowsY = PackFixedEdge(vMin, vMax, Smin_ft, Smax_ft, Edge_ft, 'H')
                         .Select(t => t.pos).ToList();
 
             // 2) В каждой выбранной строке — X по периметру горизонтальных сегментов
@@ -107,7 +105,7 @@ namespace ZalnoFen
             {
                 foreach (var s in HorizontalSegments(poly, y))
                 {
-                    var posListX = PackFixedEdge(s.L, s.R, Smin_m, Smax_m, Edge_m_internal, 'H');
+                    var posListX = PackFixedEdge(s.L, s.R, Smin_ft, Smax_ft, Edge_ft, 'H');
                     foreach (var it in posListX)
                         if (PointInPolygon((it.pos, y), poly))
                             pts_h.Add((it.pos, y, it.isEdge, it.edgeType));
@@ -115,7 +113,7 @@ namespace ZalnoFen
             }
 
             // 3) Выбираем ОБЩИЙ X для всех колонок
-            var colsX = PackFixedEdge(uMin, uMax, Smin_m, Smax_m, Edge_m_internal, 'V')
+            var colsX = PackFixedEdge(uMin, uMax, Smin_ft, Smax_ft, Edge_ft, 'V')
                         .Select(t => t.pos).ToList();
 
             // 4) В каждой выбранной колонке — Y по периметру вертикальных сегментов
@@ -124,7 +122,7 @@ namespace ZalnoFen
             {
                 foreach (var s in VerticalSegments(poly, x))
                 {
-                    var posListY = PackFixedEdge(s.B, s.T, Smin_m, Smax_m, Edge_m_internal, 'V');
+                    var posListY = PackFixedEdge(s.B, s.T, Smin_ft, Smax_ft, Edge_ft, 'V');
                     foreach (var it in posListY)
                         if (PointInPolygon((x, it.pos), poly))
                             pts_v.Add((x, it.pos, it.isEdge, it.edgeType));
@@ -137,7 +135,7 @@ namespace ZalnoFen
                 .Concat(pts_v)
                 .ToList();
 
-            var merged = MergeWithEdgePriority(allPts, Smin_m, poly, Edge_m_internal);
+            var merged = MergeWithEdgePriority(allPts, Smin_ft, poly, Edge_ft);
 
 // --- ЕДИНЫЙ Z ДЛЯ ВСЕХ ТОЧЕК: уровень помещения + 1 м ---
             double z_level = lvl.Elevation + M(ROOM_Z_OFFSET_M);
@@ -171,7 +169,7 @@ namespace ZalnoFen
                 $"Тип: {SafeName(symbol.Family)} : {GetTypeName(symbol)}\n" +
                 $"Уровень (помещение): " +
                 $"{SafeName(lvl)} (+1.0 м)\n" +
-                $"Шаг по СП, м: {S_MIN_M:0.0} … {Smax_ft:0.0}\n" +
+                $"Шаг по СП, м: {S_MIN_M:0.0} … {Smax_m:0.0}\n" +
                 $"Размещено: {placed}\nПропущено: {failed}");
 
             return Result.Succeeded;
@@ -203,11 +201,11 @@ namespace ZalnoFen
                 MainInstruction = "Выберите группу по СП",
                 CommonButtons = TaskDialogCommonButtons.Cancel
             };
-            td.AddCommandLink((TaskDialogCommandLinkId)1001, "1–4.1 (Smax = 3.5 м)");
-            td.AddCommandLink((TaskDialogCommandLinkId)1002, "4.2–7 (Smax = 3.0 м)");
+            td.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "1–4.1 (Smax = 3.5 м)");
+            td.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "4.2–7 (Smax = 3.0 м)");
             var res = td.Show();
             if (res == TaskDialogResult.Cancel) return -1.0;
-            return (int)res == 1001 ? 3.5 : 3.0;
+            return res == TaskDialogResult.CommandLink1 ? 3.5 : 3.0;
         }
 
         // --- контур выделенных линий ---
@@ -225,9 +223,9 @@ namespace ZalnoFen
             }
             if (curves.Count == 0) return null;
 
-            // ---------- НОВОЕ: сшивка кривых в замкнутый ориентированный контур ----------
+            // ---------- сшивка кривых в замкнутый ориентированный контур ----------
             double tol = 1e-6;
-            Func<XYZ, XYZ, bool> P = (p, q) => (p - q).GetLength() <= tol;
+            Func<XYZ, XYZ, bool> Same = (p, q) => (p - q).GetLength() <= tol;
 
             var pool = new List<Curve>(curves);
             var chain = new List<Curve>() { pool[0] };
@@ -246,8 +244,8 @@ namespace ZalnoFen
                     var e0 = c.GetEndPoint(0);
                     var e1 = c.GetEndPoint(1);
 
-                    if (P(lastE1, e0)) { chain.Add(c); pool.RemoveAt(i); attached = true; break; }
-                    if (P(lastE1, e1)) { chain.Add(c.CreateReversed()); pool.RemoveAt(i); attached = true; break; }
+                    if (Same(lastE1, e0)) { chain.Add(c); pool.RemoveAt(i); attached = true; break; }
+                    if (Same(lastE1, e1)) { chain.Add(c.CreateReversed()); pool.RemoveAt(i); attached = true; break; }
                 }
                 if (!attached)
                 {
@@ -257,8 +255,8 @@ namespace ZalnoFen
                         var e0 = c.GetEndPoint(0);
                         var e1 = c.GetEndPoint(1);
 
-                        if (P(lastE0, e1)) { chain.Insert(0, c); pool.RemoveAt(i); attached = true; break; }
-                        if (P(lastE0, e0)) { chain.Insert(0, c.CreateReversed()); pool.RemoveAt(i); attached = true; break; }
+                        if (Same(lastE0, e1)) { chain.Insert(0, c); pool.RemoveAt(i); attached = true; break; }
+                        if (Same(lastE0, e0)) { chain.Insert(0, c.CreateReversed()); pool.RemoveAt(i); attached = true; break; }
                     }
                 }
                 if (!attached) return null; // разорванный контур
@@ -266,10 +264,10 @@ namespace ZalnoFen
 
             var first = chain[0];
             var lastC = chain[chain.Count - 1];
-            if (!P(first.GetEndPoint(0), lastC.GetEndPoint(1)))
+            if (!Same(first.GetEndPoint(0), lastC.GetEndPoint(1)))
             {
                 var rev = first.CreateReversed();
-                if (P(rev.GetEndPoint(0), lastC.GetEndPoint(1)))
+                if (Same(rev.GetEndPoint(0), lastC.GetEndPoint(1)))
                     chain[0] = rev;
                 else
                     return null; // не замыкается
