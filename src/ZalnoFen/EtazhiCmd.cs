@@ -23,10 +23,10 @@ namespace ZalnoFen
         private const double BRANCH_MIN_LEN_MM = 500d;
         private const double TAG_SPACING_MM = 400d;
 
-        private readonly static double BRANCH_MIN_LEN = 1.6404199475065617; // 0.5 m
+        private readonly static double BRANCH_MIN_LEN = BRANCH_MIN_LEN_MM / MM_IN_FT; // 0.5 m
 
         // --- размещение марок
-        private readonly static double TAG_SPACING = 1.3123359580052494;    // 400 мм между центрами марок при спиральном размещении
+        private readonly static double TAG_SPACING = TAG_SPACING_MM / MM_IN_FT;    // 400 мм между центрами марок при спиральном размещении
 
         private class MarkOptionsForm : Form
         {
@@ -594,7 +594,7 @@ namespace ZalnoFen
                     }
                 }
 
-                if (nearest != null && bestDist <= 0.16404199475065617)
+                if (nearest != null && bestDist <= 50.0 / MM_IN_FT)
                     nearest.Add(p, mid);
                 else
                 {
