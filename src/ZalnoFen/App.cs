@@ -15,7 +15,7 @@ namespace ZalnoFen
         static readonly HashSet<IntPtr> s_patchedForms = new HashSet<IntPtr>();
 
 
-        // === MOD v1.0: единая вкладка ===
+        // Единая вкладка
         private const string TAB = "VK Mods";
         private EventHandler _idleHandler;
 

@@ -90,10 +90,8 @@ namespace ZalnoFen
                                 Parameter ph = tb.get_Parameter(BuiltInParameter.SHEET_HEIGHT);
                                 if (pw != null && ph != null)
                                 {
-                                    double tw = pw.AsDouble();
-                                    double th = ph.AsDouble();
-                                    w = UnitUtils.ConvertFromInternalUnits(tw, UnitTypeId.Millimeters);
-                                    h = UnitUtils.ConvertFromInternalUnits(th, UnitTypeId.Millimeters);
+                                    w = UnitUtils.ConvertFromInternalUnits(pw.AsDouble(), UnitTypeId.Millimeters);
+                                    h = UnitUtils.ConvertFromInternalUnits(ph.AsDouble(), UnitTypeId.Millimeters);
                                 }
                                 if (w >= widthMm * 1.1 && h >= heightMm * 1.1)
                                     return w * h;

@@ -164,8 +164,7 @@ namespace ZalnoFen
                                     // Задаёт значения по УМОЛЧАНИЮ для новых листов
                                     SetSheetMarks(doc, sheet, tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
 
-                                    var sz2 = GetPaperSize(doc, sheet);
-                                    sheetW = sz2.Item1; sheetH = sz2.Item2;
+                                    (sheetW, sheetH) = GetPaperSize(doc, sheet);
 
                                     xLeft = -sheetW / 2.0 + l + shiftX;
                                     remain = Mm(H_NEXT_MM);
@@ -191,8 +190,7 @@ namespace ZalnoFen
                                     tbInst = GetTitleBlockInstanceOnSheet(doc, sheet);
                                     SetSheetMarks(doc, sheet, tbInst, NEXT_TB_INSTANCE_ON_NAME, true);
 
-                                    var sz2 = GetPaperSize(doc, sheet);
-                                    sheetW = sz2.Item1; sheetH = sz2.Item2;
+                                    (sheetW, sheetH) = GetPaperSize(doc, sheet);
 
                                     xLeft = -sheetW / 2.0 + l + shiftX;
                                     remain = Mm(H_NEXT_MM);
@@ -353,7 +351,7 @@ namespace ZalnoFen
                 tx.Start();
                 SetInstanceYesNo(tbInst, yesNoName, yesNo);
                 SetTextParamOnSheetOrTB(sheet, tbInst, SHEET_SECTION_PARAM_NAME, SHEET_SECTION_VALUE);
-                SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, SHEET_SECTION_VALUE);
+                SetTextParamOnSheetOrTB(sheet, tbInst, STAMP_PARAM_NAME, STAMP_PARAM_VALUE);
                 tx.Commit();
             }
         }

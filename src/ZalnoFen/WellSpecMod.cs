@@ -260,7 +260,7 @@ namespace ZalnoFen
                 HorizontalAlignment = HorizontalTextAlignment.Center,
                 VerticalAlignment = VerticalTextAlignment.Middle
             };
-            return TextNote.Create(doc, view.Id, center, text ?? "", opts);
+            return TextNote.Create(doc, view.Id, center, text, opts);
         }
 
         private static TextNote CreateBodyText(Document doc, View view, string text, XYZ center) =>
@@ -279,7 +279,7 @@ namespace ZalnoFen
         }
 
         private static string Normalize(string s) =>
-            System.Text.RegularExpressions.Regex
+            Regex
                 .Replace(s ?? "", @"(?<=\d)\.(?=\d)", "-")
                 .Replace("—", "-").Replace("_", "-").Replace(" ", "").ToUpperInvariant();
 

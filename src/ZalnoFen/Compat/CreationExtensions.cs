@@ -16,7 +16,7 @@ namespace ZalnoFen.Compat
             Level level,
             StructuralType structuralType)
         {
-            var doc = (level as Element)?.Document ?? symbol.Document;
+            var doc = level?.Document ?? symbol.Document;
             return RevitCompat.NewFamilyInstanceOnLevel(doc, location, symbol, level, structuralType);
         }
 
@@ -26,7 +26,7 @@ namespace ZalnoFen.Compat
             Level level,
             StructuralType structuralType)
         {
-            var doc = (level as Element)?.Document ?? symbol.Document;
+            var doc = level?.Document ?? symbol.Document;
             return RevitCompat.NewFamilyInstanceOnLevel(doc, location, symbol, level, structuralType);
         }
     }
