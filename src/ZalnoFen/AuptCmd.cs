@@ -8,7 +8,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using VK_Core.Compat;
-using RC = VK_Core.Compat.RevitCompat;
 
 namespace ZalnoFen
 {
@@ -154,7 +153,7 @@ namespace ZalnoFen
                         XYZ pt = new XYZ(A.X, A.Y, z_level);
                         try
                         {
-                            var sp = RC.NewFamilyInstanceOnLevel(doc, pt, symbol, lvl, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                            var sp = RevitCompat.NewFamilyInstanceOnLevel(doc, pt, symbol, lvl, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
                             if (sp != null) placed++; else failed++;
                         }
                         catch { failed++; }

@@ -16,7 +16,7 @@ namespace ZalnoFen
         {
             if (uidoc == null) throw new ArgumentNullException(nameof(uidoc));
             Document doc = uidoc.Document;
-            var a = new Ctx2 { app = doc.Application };
+            var a = new AppCtx { app = doc.Application };
 
             // Категории колодцев — по найденным элементам ЖБИ
             CategorySet cats = a.app.Create.NewCategorySet();
@@ -42,7 +42,7 @@ namespace ZalnoFen
                     file = a.app.OpenSharedParameterFile();
                 }
 
-                var c = new Ctx
+                var c = new BindingCtx
                 {
                     group = file.Groups[SharedGroupName] ?? file.Groups.Create(SharedGroupName),
                     catSet = cats,

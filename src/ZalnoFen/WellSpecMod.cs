@@ -319,8 +319,8 @@ namespace ZalnoFen
             return true;
         }
 
-        // Подсложения
-        static ExternalDefinition Ext(string name, ForgeTypeId spec, ref Ctx c)
+        // Вспомогательные
+        static ExternalDefinition Ext(string name, ForgeTypeId spec, ref BindingCtx c)
         {
             var found = c.group.Definitions[name] as ExternalDefinition;
             if (found != null) return found;
@@ -329,8 +329,8 @@ namespace ZalnoFen
             return c.group.Definitions.Create(opts) as ExternalDefinition;
         }
 
-        // Привязка к категориям (Instance). Возвращает true при вставке/переинсроте.
-        static bool Bind(Definition def, ForgeTypeId groupId, ref Ctx2 a, ref Ctx c)
+        // Привязка к категориям (Instance). Возвращает true при вставке/повторной вставке.
+        static bool Bind(Definition def, ForgeTypeId groupId, ref AppCtx a, ref BindingCtx c)
         {
             var binding = a.app.Create.NewInstanceBinding(c.catSet);
             return c.map.Contains(def)
@@ -400,14 +400,14 @@ namespace ZalnoFen
         }
         #endregion
 
-        #region Контексты и тонкие обёртки подсложений
+        #region Контексты вспомогательных методов
 
-        struct Ctx2
+        struct AppCtx
         {
             public Autodesk.Revit.ApplicationServices.Application app;
         }
 
-        struct Ctx
+        struct BindingCtx
         {
             public DefinitionGroup group;
             public CategorySet catSet;
